@@ -1,0 +1,10 @@
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
+
+[DataContract]
+internal sealed class CacheEntry {
+    /// <summary>
+    /// Maps the JSON key "relativePath" onto this property.
+    /// </summary>
+    [DataMember(Name = "relativePath")] public string Leaf { get; set; }
+}
