@@ -76,7 +76,7 @@ public static partial class ArkTunNativeDeployment {
   private static string BrandedSource(string baseline){if(!IsBrandedBaseline(baseline))throw UnconfirmedRepair();return baseline=="previousBranded50"?ArkTunNativePaths.PreviousBrandedCodeDir:ArkTunNativePaths.CodeDir;}
   private static string ObservedBrandedBaseline(string sid,int protocol){
     // A speed registration that is absent, or in any state other than 2 or 3, gives no baseline.
-    uint registrationState;var registration=ReadSpeedRegistration(out registrationState);if(registration==SpeedRegistration.Absent||(registrationState!=3&&registrationState!=2))return null;
+    uint registrationState;var registration=ReadSpeedRegistration(out registrationState);if(registration==SpeedRegistration.Missing||(registrationState!=3&&registrationState!=2))return null;
     var previous=registration==SpeedRegistration.Flat;var source=previous?ArkTunNativePaths.PreviousBrandedCodeDir:ArkTunNativePaths.CodeDir;var work=ArkTunNativePaths.WorkDir;
     // A pending deployment, a pending flat migration or a conflict-recovery marker means the
     // install is mid-change, so no baseline is reported.

@@ -173,7 +173,7 @@ public static partial class ArkTunNativeDeployment {
                 CompleteLegacyMigration(codeDir, !checkpoint.HadCurrentRegistration,
                     targetServiceName, targetServiceExe, targetCodeDir);
                 return;
-            case LegacyMigrationRecovery.RestoreLegacy:
+            case LegacyMigrationRecovery.Restore:
                 string currentDisplayName;
                 // Registration is read again and must equal what was classified above. A change in
                 // between aborts rather than restoring over it.
@@ -223,7 +223,7 @@ public static partial class ArkTunNativeDeployment {
             // A demand-start (3) current service becomes auto-start (2) only when promotion is
             // requested. Any start type other than 2 or 3 is rejected.
             if (currentStartType == 3u && promoteCurrent)
-                ConfigureService(ServiceName, 2u);
+                ConfigureService(ServiceName, 2u, null);
             else if (currentStartType != 3u
                 && currentStartType != 2u)
                 throw new IOException("TUN_UNTRUSTED_SERVICE_START");

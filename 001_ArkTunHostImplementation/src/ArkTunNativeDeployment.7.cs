@@ -73,7 +73,7 @@ public static partial class ArkTunNativeDeployment
         /// report.
         /// </summary>
         internal InstallationIdleDiagnostic() { foreach (string known in Stages) statuses[known]="notExecuted"; }
-        internal void Block(InstallationIdleReason value,string failedStage,string markerName){observed=true;reason=value;stage=failedStage;marker=markerName;}
+        internal void Block(InstallationIdleReason value,string failedStage,string markerName=null){observed=true;reason=value;stage=failedStage;marker=markerName;}
     }
     /// <summary>
     /// The first argument must be the image file name, with or without its extension, or a

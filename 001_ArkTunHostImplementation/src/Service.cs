@@ -224,7 +224,7 @@ public static partial class ArkTunNativeDeployment {
   /// </summary>
   [Flags]
   private enum SpeedRegistration { Missing = 0, Flat = 1, Nested = 2 }
-  private enum SpeedVisit { Migrate, Inspect, Clean }
+  private enum SpeedVisit { Migrate, Inspect, Clean, Describe = Migrate }
   private struct AuxiliaryUnicode {
     internal ushort Length, Maximum;
     internal IntPtr Buffer;
