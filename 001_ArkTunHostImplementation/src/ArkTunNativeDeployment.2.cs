@@ -141,18 +141,18 @@ public static partial class ArkTunNativeDeployment {
   static Dictionary<string,object> InstallPreparedSnapshot(string snapshot,string workDir,string codeDir,string userSid,int protocol,Dictionary<string,string> expected,bool idleOnly,DeploymentTimings timings,InstallationIdleDiagnostic idleDiagnostic,NativeFlatServiceRelocation flat,LegacySpeedShellFence shellFence=null,CleanInstallShellScope clean=null) {
     // A "serviceNotStopped" deferral outside a clean scope is absorbed, leaving idle false so the
     // controlled upgrade is tried.
-    if(idleOnly){bool idle=false;try{timings.Run("installationIdleCheck",()=>{idle=ArkTunNativeSecurity.IsInstallationIdle(codeDir,workDir,ResolveServiceImage(ServiceName,codeDir),new NativeInstallationIdleProbe(),new NativeInstallationShellInspector(true));});}
+    var installation=new bh{timings=timings,workDir=workDir,codeDir=codeDir,userSid=userSid,protocol=protocol,expected=expected,idleDiagnostic=idleDiagnostic,clean=clean,shellFence=shellFence};if(idleOnly){bool idle=false;try{timings.Run("installationIdleCheck",()=>{idle=ArkTunNativeSecurity.IsInstallationIdle(installation);});}
       catch(InstallPreparationDeferredException) when(clean==null&&Equals(idleDiagnostic.Details()["idleReason"],"serviceNotStopped")){}
       if(!idle){idleDiagnostic.ControlledUpgrade=new ControlledInstallUpgradeDiagnostic();
-        try{Dictionary<string,object> reusable=null;using(var operations=new NativeControlledInstallUpgradeOperations(workDir,codeDir,userSid,protocol,expected,null,null,null,false,false,null)){reusable=timings.Run("installationControlledUpgrade",()=>ArkTunNativeSecurity.UpgradeForInstall(codeDir,workDir,userSid,protocol,expected,expected.Keys,ArkTunNativeCatalog.Assets,ArkTunNativeCatalog.Drivers,operations));}
+        try{Dictionary<string,object> reusable=null;using(var operations=new NativeControlledInstallUpgradeOperations(workDir,codeDir,userSid,protocol,expected,null,null,null,false,false,null)){reusable=timings.Run("installationControlledUpgrade",()=>ArkTunNativeSecurity.UpgradeForInstall(installation,operations));}
           // A non-null result means the installed files are reusable; they are sealed and no
           // snapshot is copied. A null result falls through to the full snapshot install.
-          if(reusable!=null){ReportPlan("reuse");timings.Run("verificationSeal",()=>ArkTunNativeSecurity.SealVerifiedInstallation(codeDir,workDir,userSid,protocol,expected,reusable));return InstallationResult("reuse",reusable,idleDiagnostic.ControlledUpgrade.VerificationDurationMs);}
+          if(reusable!=null){ReportPlan("reuse");timings.Run("verificationSeal",()=>ArkTunNativeSecurity.SealVerifiedInstallation(installation,reusable));return InstallationResult("reuse",reusable,idleDiagnostic.ControlledUpgrade.VerificationDurationMs);}
         }catch(ControlledUpgradeDeferredException){throw new InstallPreparationDeferredException(idleDiagnostic.Details());}
         }}
-    Action setupOperations=idleOnly?()=>ArkTunNativeSecurity.PrepareInstallationForGuard(codeDir):null;
+    Action setupOperations=idleOnly?()=>ArkTunNativeSecurity.PrepareInstallationForGuard(installation):null;
     // Reuse sealing is skipped for idle-only runs and when neither legacy work directory is set.
-    Action<Dictionary<string,object>> sealReuse=idleOnly||(ArkTunNativePaths.LegacySharedWorkDir==null&&ArkTunNativePaths.LegacyWorkDir==null)?null:result=>ArkTunNativeSecurity.SealVerifiedInstallation(codeDir,workDir,userSid,protocol,expected,result);
+    Action<Dictionary<string,object>> sealReuse=idleOnly||(ArkTunNativePaths.LegacySharedWorkDir==null&&ArkTunNativePaths.LegacyWorkDir==null)?null:result=>ArkTunNativeSecurity.SealVerifiedInstallation(installation,result);
     return InstallVerifiedSnapshotMeasured(snapshot,workDir,codeDir,userSid,protocol,expected,new NativeInstallOperations(flat,setupOperations,clean),timings,!idleOnly&&flat==null,setupOperations,sealReuse);
   }
   internal static void PrepareSnapshot(string sourceDir,string snapshot,Dictionary<string,string> expected,DeploymentTimings timings) {

@@ -198,7 +198,7 @@ public static partial class ArkTunNativeDeployment {
   /// Every field must be present with the exact boxed type. A missing key, a long in place of an
   /// int, or any non-empty list fails.
   /// </summary>
-  static bool VerifiedForReuse(Dictionary<string, object> result, int protocol) {
+  internal static bool VerifiedForReuse(Dictionary<string, object> result, int protocol) {
     string[] changed = ResultValue(result, "changedFiles") as string[]; string[] mismatch = ResultValue(result, "mismatchReasons") as string[];
     return ResultValue(result, "schema") is int && (int)ResultValue(result, "schema") == 1 &&
       ResultValue(result, "expectedProtocol") is int && (int)ResultValue(result, "expectedProtocol") == protocol &&
@@ -208,7 +208,7 @@ public static partial class ArkTunNativeDeployment {
       mismatch != null && mismatch.Length == 0 && ResultValue(result, "failureCode") == null &&
       ResultValue(result, "failureStage") == null && ResultValue(result, "failureTarget") == null;
   }
-  static Dictionary<string, object> PostVerificationFailure(string codeDir, int protocol, string code) {
+  internal static Dictionary<string, object> PostVerificationFailure(string codeDir, int protocol, string code) {
     Dictionary<string, object> durations = new Dictionary<string, object>();
     // Zero durations for every stage keep a failure result the same shape as a real verification.
     foreach (string stage in new string[] { "codeTree", "codeAcl", "manifest", "fileHashes", "runtimeTree", "runtimeAcl", "scm" }) durations[stage] = 0L;

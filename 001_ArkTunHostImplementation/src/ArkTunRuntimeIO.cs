@@ -242,7 +242,7 @@ public static class ArkTunRuntimeIO
         return full;
     }
 
-    private static void ValidateHandle(SafeFileHandle handle, string expected, bool directory)
+    internal static void ValidateHandle(SafeFileHandle handle, string expected, bool directory)
     {
         FileInfo info;
         if (!GetFileInformationByHandle(handle, out info))
@@ -323,7 +323,7 @@ public static class ArkTunRuntimeIO
     /// Returns the handles ordered from the given folder upward. The caller owns them and must
     /// dispose every one.
     /// </summary>
-    private static List<SafeFileHandle> PinParents(string root)
+    internal static List<SafeFileHandle> PinParents(string root)
     {
         List<SafeFileHandle> handles = new List<SafeFileHandle>();
         try

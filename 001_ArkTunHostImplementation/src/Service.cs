@@ -144,6 +144,23 @@ public static partial class ArkTunNativeDeployment {
   }
 
   /// <summary>
+  /// The steps of InstallPreparedSnapshot that ArkTunNativeSecurity runs: the closure classes
+  /// above, bound to that call's values, timings and idle diagnostic.
+  /// </summary>
+  internal interface IPreparedInstallation {
+    bool Idle(); Dictionary<string, object> Upgrade(IControlledInstallUpgradeOperations operations);
+    void Record(Dictionary<string, object> reusable); void MigrateRuntime(Dictionary<string, object> verification);
+  }
+  private sealed partial class bh : IPreparedInstallation {
+    public DeploymentTimings timings; public string workDir, codeDir, userSid; public int protocol; public Dictionary<string, string> expected;
+    public InstallationIdleDiagnostic idleDiagnostic; public CleanInstallShellScope clean; public LegacySpeedShellFence shellFence;
+    public bool Idle() { var check = new bi { kl = this }; check.km(); return check.idle; }
+    public Dictionary<string, object> Upgrade(IControlledInstallUpgradeOperations operations) { return new bk { operations = (NativeControlledInstallUpgradeOperations)operations, kp = new bj { kn = new bi { kl = this } } }.kq(); }
+    public void Record(Dictionary<string, object> reusable) { new bj { reusable = reusable, kn = new bi { kl = this } }.ko(); }
+    public void MigrateRuntime(Dictionary<string, object> verification) { kj(verification); }
+  }
+
+  /// <summary>
   /// Idle is the zero value, so a default reason reads as idle.
   /// </summary>
   internal enum InstallationIdleReason {

@@ -142,7 +142,7 @@ namespace ArkUninstallCleanupImplementation {
             }
         }
 
-        private static bool TrustedSid(string value) {
+        internal static bool TrustedSid(string value) {
             // These are the LocalSystem and Administrators SIDs and one fixed service SID.
             return value == "S-1-5-18" || value == "S-1-5-32-544" || value == "S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464";
         }
