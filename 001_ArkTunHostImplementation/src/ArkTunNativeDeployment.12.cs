@@ -14,15 +14,6 @@ public static partial class ArkTunNativeDeployment {
   private static string auxiliarySelfHash;
 
   /// <summary>
-  /// The code files every deployment carries, and the optional driver library, as handed to the
-  /// upgrade check with the expected names.
-  /// </summary>
-  private static class ArkTunNativeCatalog {
-    internal static readonly string[] Assets = new[] { "tun_elevated_host.ps1", ServiceExe, CoreLibrary };
-    internal static readonly string[] Drivers = new[] { "wintun.dll" };
-  }
-
-  /// <summary>
   /// A plan without changed files, as a reuse reports it.
   /// </summary>
   static void ReportPlan(string action) { ReportPlan(action, new string[0]); }
