@@ -10,9 +10,10 @@ using System.Threading;
 /// </summary>
 public sealed class SpeedTunService : ServiceBase
 {
-    private static readonly string WorkDir = ArkTunNativePaths.WorkDir;
-    private static readonly string CodeDir = ArkTunNativePaths.CodeDir;
-    private static readonly string HostExecutable = Path.Combine(CodeDir, "ElbeTec.exe");
+    // Read when used, so that Main and the command-line tool start before any folder lookup.
+    private static string WorkDir => ArkTunNativePaths.WorkDir;
+    private static string CodeDir => ArkTunNativePaths.CodeDir;
+    private static string HostExecutable => Path.Combine(CodeDir, "ElbeTec.exe");
 
     private Process hostProc;
     private Thread watchThread;

@@ -383,6 +383,9 @@ public static class ArkTunNativePaths {
         } finally { Marshal.FreeCoTaskMem(value); }
     }
 
+    // The explicit static constructor keeps the initialization at first use, inside the caller's
+    // error handling, rather than whenever the runtime compiles a method that names a field.
+    static ArkTunNativePaths() { }
     public static readonly bool LegacySharedMigrationEnabled = false;
     public static readonly bool OwnedSpeedMigrationEnabled = true;
     /// <summary>
