@@ -54,7 +54,7 @@ public static partial class ArkTunNativeDeployment {
   /// The serializer reads the start ticks back as long and the small numbers as int. Anything else,
   /// including no object at all, leaves the proof unavailable. Returns the host's reason.
   /// </summary>
-  static string ValidateControlledIdleProof(Dictionary<string, object> reply, string nonce, int pid, long creationTicks, int protocol) {
+  internal static string ValidateControlledIdleProof(Dictionary<string, object> reply, string nonce, int pid, long creationTicks, int protocol) {
     string reason = ResultValue(reply, "reason") as string;
     if (reason == null || !Equals(ResultValue(reply, "schema"), 1) || !Equals(ResultValue(reply, "nonce"), nonce) || !Equals(ResultValue(reply, "hostPid"), pid)
       || !Equals(ResultValue(reply, "processStartedUtcTicks"), creationTicks) || !Equals(ResultValue(reply, "protocol"), protocol)
@@ -68,7 +68,7 @@ public static partial class ArkTunNativeDeployment {
   /// service may differ only in protocol. Protocols below the supported host range pass here and
   /// are refused by BindIdentity as unsupportedHost.
   /// </summary>
-  private static bool ControlledDeploymentEligible(Dictionary<string, object> result, int protocol) {
+  internal static bool ControlledDeploymentEligible(Dictionary<string, object> result, int protocol) {
     return StoppedLegacyDeploymentEligible(result, protocol) && Array.IndexOf((string[])ResultValue(result, "mismatchReasons"), "userSid") < 0;
   }
 
