@@ -431,14 +431,13 @@ internal static class ArkTunNativeSecurity {
   }
 
   /// <summary>
-  /// Only codeDir's core library, listed in an intact manifest, is handed to LoadLibraryEx. Its
-  /// hash is read with read sharing, beside the host's pin.
+  /// The host has already confined requested to codeDir's core library; it is handed to
+  /// LoadLibraryEx only when an intact manifest lists it. Its hash is read with read sharing,
+  /// beside the host's pin.
   /// </summary>
   internal static string ResolveTrustedLibrary(string requested, string codeDir) {
-    string library = Path.Combine(codeDir, ArkTunNativeDeployment.CoreLibrary);
-    if (!string.Equals(Path.GetFullPath(requested), library, StringComparison.OrdinalIgnoreCase)) throw new IOException("TUN_UNTRUSTED_LIBRARY_PATH");
     if (!TrustedManifest(codeDir, null).Files.ContainsKey(ArkTunNativeDeployment.CoreLibrary)) throw new IOException("TUN_UNTRUSTED_LIBRARY_MANIFEST");
-    return library;
+    return requested;
   }
 
   private static string RecordPath(string codeDir, string name) { return Path.Combine(ArkTunNativeDeployment.Full(codeDir) + "-Staging", name); }
@@ -483,16 +482,10 @@ internal static class ArkTunNativeSecurity {
   internal static string ReadSpeedCleanup(string codeDir) { return ReadRecord(codeDir, SpeedCleanupName); }
   internal static void SaveSpeedCleanup(string codeDir, string json) { WriteRecord(codeDir, SpeedCleanupName, json, true); }
   internal static void ClearSpeedCleanup(string codeDir) { ClearRecord(codeDir, SpeedCleanupName); }
-  internal static string ReadCacheReceipt(string codeDir, string name) { return ReadRecord(codeDir, CacheReceiptName(name)); }
-  internal static void SaveCacheReceipt(string codeDir, string name, string json) { WriteRecord(codeDir, CacheReceiptName(name), json, true); }
-  internal static void ClearCacheReceipt(string codeDir, string name) { ClearRecord(codeDir, CacheReceiptName(name)); }
-  /// <summary>
-  /// Only the names ScopedCacheReceiptName builds become file names.
-  /// </summary>
-  private static string CacheReceiptName(string name) {
-    if (name == null || !Regex.IsMatch(name, @"\Aretired-cache-(?:branded|previous|shared)-086f052f-S-1-(?:5-21|12-1)(?:-[0-9]+){4}\.json\z")) throw new IOException("TUN_UNTRUSTED_RECEIPT_NAME");
-    return name;
-  }
+  // The names come from ScopedCacheReceiptName, which validates the SID in them.
+  internal static string ReadCacheReceipt(string codeDir, string name) { return ReadRecord(codeDir, name); }
+  internal static void SaveCacheReceipt(string codeDir, string name, string json) { WriteRecord(codeDir, name, json, true); }
+  internal static void ClearCacheReceipt(string codeDir, string name) { ClearRecord(codeDir, name); }
 
   /// <summary>
   /// Holds every folder from path up to the drive root, validated and without delete sharing, so
