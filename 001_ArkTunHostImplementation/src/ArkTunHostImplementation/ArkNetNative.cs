@@ -129,13 +129,12 @@ namespace ArkTunHostImplementation
 
         /// <summary>
         /// Runs on the core's threads, one line at a time, so no exception may return into native
-        /// code. The grant check first skips the pinned write while logging is off.
+        /// code. WriteWithPolicy applies the log grant itself.
         /// </summary>
         static void WriteLogLine(IntPtr line)
         {
             try {
                 lock (logGate) {
-                    if (logFile == null || !ArkTunRuntimeIO.CanWriteLogs(logPolicy)) return;
                     ArkTunRuntimeIO.WriteWithPolicy(Path.GetDirectoryName(logFile), logFile,
                         DateTime.UtcNow.ToString("o") + " " + NativeLogSanitizer.Clean(Utf8(line)) + Environment.NewLine,
                         true, logPolicy);

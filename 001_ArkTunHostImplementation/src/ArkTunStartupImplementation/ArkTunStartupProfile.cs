@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
 
@@ -23,9 +22,9 @@ namespace ArkTunStartupImplementation
             var root = new JavaScriptSerializer { MaxJsonLength = 16777216, RecursionLimit = 100 }
                 .DeserializeObject(safeConfiguration) as Dictionary<string, object>;
             object inbounds;
-            if (root == null || !root.TryGetValue("inbounds", out inbounds) || !(inbounds is IEnumerable) || inbounds is string)
+            if (root == null || !root.TryGetValue("inbounds", out inbounds) || !(inbounds is object[]))
                 return safeConfiguration;
-            foreach (object item in (IEnumerable)inbounds) {
+            foreach (object item in (object[])inbounds) {
                 var inbound = item as Dictionary<string, object>;
                 object type, autoRoute, prefixes;
                 if (inbound == null || !inbound.TryGetValue("type", out type) || !"tun".Equals(type) ||

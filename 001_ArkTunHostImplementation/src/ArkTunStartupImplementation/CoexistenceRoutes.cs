@@ -39,8 +39,6 @@ namespace ArkTunStartupImplementation
         static extern int DeleteIpForwardEntry2(ref RouteRow row);
         [DllImport("iphlpapi.dll")]
         static extern int ConvertInterfaceGuidToLuid(ref Guid id, out ulong luid);
-        [DllImport("iphlpapi.dll")]
-        static extern int ConvertInterfaceIndexToLuid(uint index, out ulong luid);
 
         const ushort InterNetwork = 2;
         readonly object[] requested;
@@ -80,17 +78,14 @@ namespace ArkTunStartupImplementation
         }
 
         /// <summary>
-        /// The GUID and the index come from one adapter confirmation; if they no longer name the
-        /// same interface, the adapter changed in between and nothing is installed. Each row is
-        /// recorded as soon as it exists, so Release also undoes a partial install. Returns the
-        /// interface index the routes use.
+        /// The rows are bound to the adapter's LUID from its GUID. Each row is recorded as soon as
+        /// it exists, so Release also undoes a partial install. Returns the interface index the
+        /// routes use.
         /// </summary>
         internal int Install(Guid adapterId, int interfaceIndex)
         {
-            ulong luid, indexLuid;
+            ulong luid;
             Check(ConvertInterfaceGuidToLuid(ref adapterId, out luid));
-            Check(ConvertInterfaceIndexToLuid((uint)interfaceIndex, out indexLuid));
-            if (luid != indexLuid) throw new IOException("TUN_COEXISTENCE_ARK_ADAPTER_CHANGED");
             foreach (RouteRow prefix in prefixes) {
                 RouteRow row = new RouteRow();
                 InitializeIpForwardEntry(ref row);
