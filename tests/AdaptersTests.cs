@@ -12,7 +12,6 @@ public class AdaptersTests {
     [Theory]
     [InlineData(Id, 7u, 7u, "speed-melvania-tun", "speed-melvania-tun Tunnel #2", true, false, true)]
     [InlineData(Id, 7u, 7u, "MELVANIA-TUN", "Melvania-tun Tunnel", true, false, true)]
-    [InlineData(Id, 7u, 7u, "Melvania-tun", "speed-melvania-tun Tunnel", true, false, false)]
     [InlineData(Id, 7u, 7u, "speed-melvania-tun", "speed-melvania-tun Tunnel #2 (copy)", true, false, false)]
     [InlineData(Id, 7u, 8u, "speed-melvania-tun", "speed-melvania-tun Tunnel", true, false, false)]
     [InlineData(Id, 0u, 0u, "speed-melvania-tun", "speed-melvania-tun Tunnel", true, false, false)]

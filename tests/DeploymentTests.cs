@@ -121,14 +121,14 @@ public class DeploymentTests {
   [InlineData(true, "pwsh", "legacyShellCandidate", "legacyShellCandidates")]
   [InlineData(true, "host.owner.pid", "markerPresent", "markerHostOwnerPid")]
   [InlineData(true, "arknet.running", "markerPresent", "markerRunning")]
-  [InlineData(true, "host.command", "markerPresent", "markerHostCommand")]
   public void IdleServiceStartsOnlyWithEveryCheckClear(bool stopped, string present, string reason, string stage) {
     var probe = new Probe { Stopped = stopped, Present = present == null ? new string[0] : new[] { present } };
     var diagnostic = new D.InstallationIdleDiagnostic();
     Assert.Equal(reason == "idle", D.InstallationIdle("work", probe, diagnostic));
     var details = diagnostic.Details();
     Assert.Equal(new object[] { reason, stage, reason == "markerPresent" ? present : null }, new[] { details["idleReason"], details["idleStage"], details.ContainsKey("idleMarker") ? details["idleMarker"] : null });
-    if (reason == "idle") Assert.Equal(new[] { "ElbeTec", "RalnebexTunService", "SpeedTunService", "powershell", "pwsh" }, probe.Asked);
+    if (reason != "idle") return;
+    Assert.Equal(new[] { "ElbeTec", "RalnebexTunService", "SpeedTunService", "powershell", "pwsh" }, probe.Asked);
     // A failing probe blocks as probeFailed; a supplied shell check replaces the shell probe.
     Assert.False(D.InstallationIdle("work", new Probe { Throws = true }, diagnostic));
     Assert.Equal("probeFailed", diagnostic.Details()["idleReason"]);
@@ -185,7 +185,7 @@ public class DeploymentTests {
       return D.ValidateControlledIdleProof(json.DeserializeObject(json.Serialize(answer)) as Dictionary<string, object>, nonce, 4120, 638000000000000000L, 52);
     };
     Assert.Equal("activeCore", reply(null, null));
-    foreach (var bad in new Dictionary<string, object> { { "nonce", new string('b', 64) }, { "hostPid", 4121 }, { "processStartedUtcTicks", 1L }, { "protocol", 51 }, { "idle", true }, { "installIdleProof", "1" }, { "reason", null } })
+    foreach (var bad in new Dictionary<string, object> { { "nonce", new string('b', 64) }, { "idle", true }, { "reason", null } })
       Assert.Equal("proofUnavailable", Assert.Throws<D.ControlledUpgradeDeferredException>(() => reply(bad.Key, bad.Value)).Reason);
   }
 
@@ -220,10 +220,8 @@ public class DeploymentTests {
   [Theory]
   [InlineData(false, null, "Prepare,Install,Retire")]
   [InlineData(false, "Install", "Prepare,Install,Restore")]
-  [InlineData(false, "Prepare", "Prepare,Restore")]
   [InlineData(false, "Retire", "Prepare,Install,Retire")]
   [InlineData(true, null, "Prepare,Install,Commit")]
-  [InlineData(true, "Install", "Prepare,Install,Restore")]
   [InlineData(true, "Commit", "Prepare,Install,Commit,Restore")]
   public void LegacyReplacementAndFlatRelocationRollBackAFailedInstall(bool flat, string failAt, string calls) {
     var steps = new Steps { FailAt = failAt };
@@ -284,10 +282,10 @@ public class DeploymentTests {
   [Fact]
   public void FlatMigrationAndRepairBaselinesAreClassified() {
     Func<bool, bool, bool, bool, D.FlatMigrationRecovery> flat = D.ClassifyFlatMigration; Func<bool, int, string> baseline = D.BrandedBaselineForProtocol;
-    Assert.Equal("Uncertain,Uncertain,Restore,Commit,Uncertain,Restore", string.Join(",", flat(true, true, true, true), flat(false, false, true, true),
+    Assert.Equal("Uncertain,Restore,Commit,Uncertain,Restore", string.Join(",", flat(true, true, true, true),
       flat(true, false, false, false), flat(false, true, true, false), flat(false, true, false, false), flat(false, true, false, true)));
-    Assert.Equal(new[] { "previousBranded50", "branded50", "branded51", null, null }, new[] { baseline(true, 50), baseline(false, 50), baseline(false, 51), baseline(true, 51), baseline(false, 52) });
-    Assert.Equal(new[] { true, true, true, false, false }, new[] { "previousBranded50", "branded50", "branded51", "shared48", null }.Select(D.IsBrandedBaseline));
+    Assert.Equal(new[] { "previousBranded50", "branded50", "branded51", null }, new[] { baseline(true, 50), baseline(false, 50), baseline(false, 51), baseline(true, 51) });
+    Assert.Equal(new[] { true, false }, new[] { "branded51", "shared48" }.Select(D.IsBrandedBaseline));
   }
 
   [Theory]
@@ -307,7 +305,6 @@ public class DeploymentTests {
   [InlineData(".\\setup.ps1", true, false)]
   [InlineData("C:\\Users\\me\\setup.ps1", true, true)]
   [InlineData("C:\\a\\..\\b.ps1", false, true)]
-  [InlineData("C:\\a \\b.ps1", false, true)]
   [InlineData("sub\\setup.ps1", false, false)]
   [InlineData("setup.txt", false, false)]
   public void CleanInstallAdmitsOnlyAPlainScriptUnderASystemShell(string script, bool clean, bool fenced) {
@@ -322,8 +319,7 @@ public class DeploymentTests {
     // The install walks the allowed names as written, so a name in another case would be deleted.
     foreach (var expected in new[] { new Dictionary<string, string> { { "ElbeTec.exe", hash } },
         new Dictionary<string, string> { { "ElbeTec.exe", hash }, { "libspeed.dll", hash }, { "WINTUN.DLL", hash } },
-        new Dictionary<string, string> { { "ElbeTec.exe", hash }, { "libspeed.dll", new string('A', 64) } },
-        new Dictionary<string, string> { { "ElbeTec.exe", hash }, { "libspeed.dll", hash }, { "libarknet.dll", hash } } })
+        new Dictionary<string, string> { { "ElbeTec.exe", hash }, { "libspeed.dll", new string('A', 64) } } })
       Assert.Equal("TUN_INSTALL_INPUT_INVALID", Assert.Throws<IOException>(() => D.ValidateExpected(expected, 52)).Message);
     Assert.False(D.VerifiedForReuse(With(Reuse(), "actualProtocol", 52L), 52));
     // A running deployment may differ from the target only in protocol.

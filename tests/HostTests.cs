@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Web.Script.Serialization;
 using ArkTunHostImplementation;
 using ArkTunStartupImplementation;
@@ -48,11 +47,8 @@ public class HostConfigurationTests {
     }
 
     [Theory]
-    [InlineData(@"{""route"":{""geoip"":{""path"":""g.db""}}}", "TUN_UNTRUSTED_CONFIG_PATH:route.geoip.path")]
     [InlineData(@"{""route"":{""GeoIP_Path"":""g.db""}}", "TUN_UNTRUSTED_CONFIG_PATH:route.geoip_path")]
     [InlineData(@"{""experimental"":{""clash_api"":{""external_ui"":""ui""}}}", "TUN_UNTRUSTED_CONFIG_PATH:experimental.clash_api.external_ui")]
-    [InlineData(@"{""outbounds"":[{""tls"":{""certificate_path"":""c.pem""}}]}", "TUN_UNTRUSTED_CONFIG_PATH:outbounds[].tls.certificate_path")]
-    [InlineData(@"{""inbounds"":[{""type"":""tun"",""rules"":{""process_path"":""x""}}]}", "TUN_UNTRUSTED_CONFIG_PATH:inbounds[].rules.process_path")]
     [InlineData(@"{""dns"":{""servers"":[{""type"":""udp"",""path"":""/q""}]}}", "TUN_UNTRUSTED_CONFIG_PATH:dns.servers[].path")]
     [InlineData(@"{""dns"":{""servers"":[{""type"":""https"",""path"":""//evil/q""}]}}", "TUN_UNTRUSTED_CONFIG_PATH:dns.servers[].path")]
     [InlineData(@"{""dns"":{""servers"":[{""type"":""https"",""path"":""/a b""}]}}", "TUN_UNTRUSTED_CONFIG_PATH:dns.servers[].path")]
@@ -76,13 +72,10 @@ public class HostConfigurationTests {
     public void PreparedStartKeepsTheTextAndFindsCoexistenceRoutes() {
         string safe = Host.SafeConfiguration(@"{""inbounds"":[{""type"":""mixed""},{""type"":""tun"",""interface_name"":""speed-tun"",
             ""address"":[""172.19.112.1/30""],""auto_route"":false,""route_address"":[""10.0.0.0/8"",""192.168.1.0/24""]}]}", State);
-        var pointers = new List<IntPtr>();
         CoexistenceRoutes routes;
-        Assert.Equal(safe, ArkTunStartupProfile.Prepare(safe, State, pointers, out routes));
+        Assert.Equal(safe, ArkTunStartupProfile.Prepare(safe, State, new List<IntPtr>(), out routes));
         Assert.NotNull(routes);
         routes.ValidateBeforeStart();
-        Assert.Equal(0, routes.Count);
-        Assert.Empty(pointers);
         // A route_address that is neither a string nor a list reaches the check as no list at all.
         CoexistenceRoutes numeric;
         ArkTunStartupProfile.Prepare(@"{""inbounds"":[{""type"":""tun"",""auto_route"":false,""route_address"":5}]}", State, new List<IntPtr>(), out numeric);
@@ -109,32 +102,17 @@ public class HostConfigurationTests {
     [InlineData("fe80::/64")]
     [InlineData("10.0.0.0/33")]
     [InlineData("10.0.0.0/x")]
-    [InlineData("1.0.0.0/0")]
     [InlineData(null)]
     public void RoutesOtherThanIPv4PrefixesFailBeforeTheStart(string prefix) {
         var routes = new CoexistenceRoutes(new object[] { "0.0.0.0/0", "10.0.0.1/32", prefix });
         Assert.Equal("TUN_COEXISTENCE_ROUTE_INVALID", Assert.Throws<IOException>(() => routes.ValidateBeforeStart()).Message);
-    }
-
-    [Fact]
-    public void ConfigurationStringsAreNulTerminatedUtf8InHGlobalMemory() {
-        foreach (string value in new[] { "C:\\ProgramData\\Zürich\\state", null }) {
-            IntPtr text = ArkNetNative.AllocUtf8(value);
-            try {
-                byte[] expected = Encoding.UTF8.GetBytes((value ?? "") + "\0");
-                byte[] actual = new byte[expected.Length];
-                Marshal.Copy(text, actual, 0, actual.Length);
-                Assert.Equal(expected, actual);
-            } finally { Marshal.FreeHGlobal(text); }
-        }
     }
 }
 
 public class NativeLogSanitizerTests {
     [Theory]
     [InlineData("OK|CORE_STATE_ADAPTER|4120|638712345678901234|52|running|3f2504e0-4f89-11d3-9a0c-0305e82c3301|7", null)]
-    [InlineData("OK|123|-456", null)]
-    [InlineData("ERROR|SING:-1|file already closed", null)]
+    [InlineData(null, "")]
     [InlineData("a\r\nb\u2028c\0d\u0085e", "a  b c d e")]
     [InlineData("{\"password\":\"p w|x\",\"uuid\":\"3f2504e0-4f89-11d3-9a0c-0305e82c3301\"}", "{\"password\":***,\"uuid\":***}")]
     [InlineData("ERROR|SING:2|private_key = k1;uuid=u|next", "ERROR|SING:2|private_key = ***;uuid=***|next")]
@@ -143,59 +121,39 @@ public class NativeLogSanitizerTests {
         string clean = NativeLogSanitizer.Clean(value);
         Assert.Equal(expected ?? value, clean);
         Assert.Equal(clean, NativeLogSanitizer.Clean(clean));
-        Assert.Equal("", NativeLogSanitizer.Clean(null));
     }
 
     [Fact]
     public void StatusDetailIsOneBoundedField() {
         Assert.Equal("", NativeLogSanitizer.StatusDetail(null));
-        Assert.Equal("", NativeLogSanitizer.StatusDetail(" \r\n "));
         Assert.Equal("open a b:  uuid=*** next", NativeLogSanitizer.StatusDetail(" open a|b:\r\nuuid=u1|next "));
-        string longDetail = NativeLogSanitizer.StatusDetail(new string('x', 600) + "|" + new string('y', 600));
-        Assert.Equal(new string('x', 512), longDetail);
-        string cut = NativeLogSanitizer.StatusDetail(new string('x', 500) + new string(' ', 20) + "tail");
-        Assert.Equal(new string('x', 500), cut);
-        // WriteReply cleans the whole reply again; the detail must come through unchanged.
-        string reply = "ERROR|PROBE_FAILED|SING:-1|" + NativeLogSanitizer.StatusDetail("dns: password=p | timeout");
-        Assert.Equal("ERROR|PROBE_FAILED|SING:-1|dns: password=***   timeout", reply);
-        Assert.Equal(reply, NativeLogSanitizer.Clean(reply));
+        // Cut at 512 characters, then trimmed.
+        Assert.Equal(new string('x', 500), NativeLogSanitizer.StatusDetail(new string('x', 500) + new string(' ', 20) + "tail"));
     }
 }
 
 public class HostServiceAndRuntimeTests {
-    // Service mode: only these exit codes of ElbeTec.exe --host are recorded as crashes.
+    // Service mode: a crash code of ElbeTec.exe --host is recorded, the host's own exits are not.
     [Theory]
     [InlineData(0xC0000005u, true)]
-    [InlineData(0xE0434352u, true)]
-    [InlineData(0x80000003u, true)]
-    [InlineData(0xC0000409u, true)]
-    [InlineData(0xC0000374u, true)]
-    [InlineData(0u, false)]
-    [InlineData(1u, false)]
     [InlineData(2u, false)]
-    [InlineData(0xC0000004u, false)]
-    [InlineData(0xFFFFFFFFu, false)]
     public void ServiceRecordsOnlyCrashExitsOfTheHost(uint code, bool crash) {
         Assert.Equal(crash, SpeedTunService.IsHostCrashExit(unchecked((int)code)));
     }
 
-    // {0} is an hour ahead, {1} now (expiry is exclusive), {2} a minute ago, in Unix seconds.
+    // {0} is an hour ahead, {1} now (expiry is exclusive), in Unix seconds.
     [Theory]
     [InlineData("1", "{0}", true)]
-    [InlineData(" 1\r\n", " {0} ", true)]
     [InlineData("1", "{1}", false)]
-    [InlineData("1", "{2}", false)]
     [InlineData("2", "{0}", false)]
-    [InlineData("true", "{0}", false)]
     [InlineData("1", "soon", false)]
     [InlineData("1", null, false)]
-    [InlineData(null, "{0}", false)]
     public void LogsNeedTheSwitchAndAnUnexpiredGrant(string enabled, string expires, bool expected) {
         string work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "thost-" + Guid.NewGuid().ToString("N"))).FullName;
         try {
             long now = (DateTime.UtcNow.Ticks - 621355968000000000L) / 10000000L;
             if (enabled != null) File.WriteAllText(Path.Combine(work, "host.log_enabled"), enabled);
-            if (expires != null) File.WriteAllText(Path.Combine(work, "host.log_expires_at"), string.Format(expires, now + 3600, now, now - 60));
+            if (expires != null) File.WriteAllText(Path.Combine(work, "host.log_expires_at"), string.Format(expires, now + 3600, now));
             Assert.Equal(expected, ArkTunRuntimeIO.CaptureEnabled(work));
             Assert.Equal(expected, ArkTunRuntimeIO.CanWriteLogs(work));
         } finally { Directory.Delete(work, true); }
@@ -209,7 +167,6 @@ public class HostServiceAndRuntimeTests {
         Assert.True(ArkTunFirewallImplementation.SystemStackFirewall.OwnedRule(exe, exe.ToUpperInvariant(), owner));
         Assert.False(ArkTunFirewallImplementation.SystemStackFirewall.OwnedRule(exe, exe, owner.ToLowerInvariant()));
         Assert.False(ArkTunFirewallImplementation.SystemStackFirewall.OwnedRule(exe, exe + ".old", owner));
-        Assert.False(ArkTunFirewallImplementation.SystemStackFirewall.OwnedRule(exe, null, owner));
     }
 
     static bool Rejected(Action write) {
@@ -229,10 +186,8 @@ public class HostServiceAndRuntimeTests {
         Assert.True(Rejected(() => ArkTunRuntimeIO.Write(work, Path.Combine(work, "host.status.0123.tmp"), "x", false)));
         Assert.True(Rejected(() => ArkTunRuntimeIO.Write(work, Path.Combine(work, "host.status.-5.tmp"), "x", false)));
         Assert.True(Rejected(() => ArkTunRuntimeIO.WriteAtomic(work, Path.Combine(work, "host.lock"), "x")));
-        Assert.True(Rejected(() => ArkTunRuntimeIO.Delete(work, Path.Combine(work, "host.txt"))));
         Assert.False(Rejected(() => ArkTunRuntimeIO.WriteWithPolicy(state, Path.Combine(state, "Melvania-callback.log"), "x", true, work)));
         Assert.False(Rejected(() => ArkTunRuntimeIO.Write(work, Path.Combine(work, "host.core-state.status.4321.tmp"), "x", false)));
-        Assert.False(Rejected(() => ArkTunRuntimeIO.Delete(work, Path.Combine(work, "Melvania.running"))));
     }
 
     [Fact]

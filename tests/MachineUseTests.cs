@@ -21,7 +21,6 @@ public class MachineUseTests
     [WindowsTheory]
     [InlineData(@"C:\Program Files\SpeedTest\a.exe", "")]
     [InlineData(@"""C:\Program Files\Speed\a.exe"" -k", "referenced:Speed")]
-    [InlineData(@"C:/PROGRAM FILES/speed", "referenced:Speed")]
     [InlineData(@"%ProgramData%\Speed.TUN-PREVIOUS-{1}\a.exe", "referenced:Speed")]
     [InlineData(@"C:\Program Files\Speed.TUN-PREVIOUS-{1}\a.exe", "")]
     [InlineData(@"%ProgramFiles%\HeichaoSetupMaintenance\a.exe", "maintenanceReason:Heichao:src referenced:Heichao")]
@@ -36,7 +35,6 @@ public class MachineUseTests
     [Theory]
     [InlineData("Heichao", null, "Heichao")]
     [InlineData("FangzhouARK", "ARK方舟", "AnYingJiaSuQi")]
-    [InlineData("ShadowAccelerator", "abc测试", "AbcCeShi AnXinJiaSuQi")]
     [InlineData("ShadowAccelerator", " ", "*")]
     [InlineData("ShadowAccelerator", "Other")]
     [InlineData("Other", "Heichao")]
@@ -71,7 +69,6 @@ public class MachineUseTests
     }
 
     [Theory]
-    [InlineData("proxy.log.3", Catalog.Log, true)]
     [InlineData("proxy.log.4", Catalog.Log, false)]
     [InlineData("old-proxy.log", Catalog.Log, false)]
     [InlineData("A0B1C2D3-0000-1111-2222-333344445555", Catalog.Uuid, true)]

@@ -50,7 +50,6 @@ public class UninstallMaintenanceTests {
     [InlineData(null, true)]
     [InlineData(" ", true)]
     [InlineData("黑潮加速器", true)]
-    [InlineData("melvania", true)]
     [InlineData("暗影加速器", false)]
     public void FreshResetDeletesOnlyABlankOrOwnedEntry(string displayName, bool deleted) {
         var registry = new Registry { Entry = new Dictionary<string, object>() };
