@@ -263,7 +263,7 @@ public static partial class ArkTunNativeDeployment {
     /// rather than left to start at boot.
     /// </summary>
     public void Dispose() {
-      if (OwnsPendingDeployment && ArkTunNativeSecurity.DeploymentPending(ArkTunNativePaths.CodeDir) && ServiceInstalled(ServiceName)) RemoveService();
+      if (OwnsPendingDeployment && ArkTunNativeSecurity.DeploymentPending(ArkTunNativePaths.CodeDir)) RemoveService();
     }
   }
 }

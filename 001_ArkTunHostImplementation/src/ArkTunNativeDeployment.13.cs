@@ -123,7 +123,7 @@ public static partial class ArkTunNativeDeployment {
       try{
         if(ServiceIsStoppedOrAbsent(ServiceName)){diagnostic.Run("hostIdleProof","proofUnavailable",()=>AssertMigrationWorkspaceIdle(workDir,false));diagnostic.Run("serviceStop","stopFailed",disable);diagnostic.Complete(true);}
         else using(var operations=new NativeControlledInstallUpgradeOperations(workDir,codeDir,UserSid,protocol,new Dictionary<string,string>(),null,null,disable,true,false))
-          if(ControlledInstallUpgrade(operations,protocol,diagnostic,true,false)!=null)throw new ControlledUpgradeDeferredException("serviceChanged");
+          ControlledInstallUpgrade(operations,protocol,diagnostic,true,false);
       }catch(Exception error){if(!disabled)Clear(codeDir);if(error is ControlledUpgradeDeferredException)throw new InstallPreparationDeferredException(diagnostic.Details());throw;}
     }
     /// <summary>
