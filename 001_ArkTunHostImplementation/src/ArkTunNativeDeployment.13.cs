@@ -74,7 +74,6 @@ public static partial class ArkTunNativeDeployment {
     /// </summary>
     public Dictionary<string,string> Files{get;set;}
     private bool Flat{get{return Baseline=="previousBranded50";}}
-    private static string Record(string codeDir){return Path.Combine(codeDir+"-Staging",Name+".json");}
     private static string Backup(string codeDir){return Path.Combine(codeDir+"-Staging",Name);}
     private string Location(string codeDir){return Flat?ArkTunNativePaths.PreviousBrandedCodeDir:Backup(codeDir);}
     private static IEnumerable<string> CodeNames(){return Allowed.Concat(new[]{LegacyCoreLibrary,"trusted-files.json"});}
@@ -83,8 +82,8 @@ public static partial class ArkTunNativeDeployment {
     /// wrote.
     /// </summary>
     internal static BrandedRepair Read(string codeDir){
-      var record=Record(codeDir);ArkTunNativeSecurity.AssertNoReparse(record);if(!File.Exists(record))return null;
-      var repair=new JavaScriptSerializer().Deserialize<BrandedRepair>(File.ReadAllText(record,new UTF8Encoding(false,true)));
+      var text=ArkTunNativeSecurity.ReadBrandedRepair(codeDir);if(text==null)return null;
+      var repair=new JavaScriptSerializer().Deserialize<BrandedRepair>(text);
       if(repair==null||!IsBrandedBaseline(repair.Baseline)||repair.WorkDir==null||repair.Expected==null||repair.Files==null||!repair.Files.ContainsKey("trusted-files.json")||(repair.StartType!=2&&repair.StartType!=3))throw new IOException("TUN_PROTECTED_REPAIR_INVALID");
       ValidateSid(repair.UserSid);return repair;
     }
@@ -98,9 +97,7 @@ public static partial class ArkTunNativeDeployment {
       var source=BrandedSource(baseline);foreach(var name in CodeNames()){var path=Path.Combine(source,name);if(File.Exists(path))repair.Files[name]=ArkTunNativeSecurity.Hash(path);}
       // The backup is copied, ACL'd and hash-checked the same way as an install snapshot.
       Discard(Backup(codeDir));if(!repair.Flat){Directory.CreateDirectory(Backup(codeDir));PrepareSnapshot(source,Backup(codeDir),repair.Files,new DeploymentTimings());}
-      var record=Record(codeDir);var temporary=record+"."+Guid.NewGuid().ToString("N")+".tmp";
-      try{File.WriteAllText(temporary,new JavaScriptSerializer().Serialize(repair),new UTF8Encoding(false));File.Move(temporary,record);}
-      finally{if(File.Exists(temporary))File.Delete(temporary);}
+      ArkTunNativeSecurity.WriteBrandedRepair(codeDir,new JavaScriptSerializer().Serialize(repair));
       return repair;
     }
     /// <summary>
@@ -160,7 +157,7 @@ public static partial class ArkTunNativeDeployment {
     /// The record goes first, so a failure leaves at most an unreferenced backup, which the next
     /// capture discards.
     /// </summary>
-    private static void Clear(string codeDir){var record=Record(codeDir);ArkTunNativeSecurity.AssertNoReparse(record);File.Delete(record);Discard(Backup(codeDir));}
+    private static void Clear(string codeDir){ArkTunNativeSecurity.ClearBrandedRepair(codeDir);Discard(Backup(codeDir));}
     private static void Discard(string backup){ArkTunNativeSecurity.AssertNoReparse(backup);if(Directory.Exists(backup))Directory.Delete(backup,true);}
     private static void SetStart(string codeDir,uint startType){var current=AssertServiceRegistration(codeDir,ServiceName,ServiceExe);if(current!=startType)ConfigureService(ServiceName,startType,null,codeDir,current);}
   }

@@ -25,7 +25,7 @@ internal static class ArkTunNativeSecurity {
   private const int FileDispositionInfo = 4, MaximumEntries = 50000, MaximumManifestBytes = 65536, MaximumRecordBytes = 1048576;
   private const string ManifestName = "trusted-files.json", PendingName = "deployment.pending", SealName = "verified-manifest.json";
   private const string LegacyMigrationName = "legacy-migration.json", FlatMigrationName = "flat-migration.json";
-  private const string BrandedCleanupName = "branded-cleanup.json", SpeedCleanupName = "speed-cleanup.json";
+  private const string BrandedCleanupName = "branded-cleanup.json", SpeedCleanupName = "speed-cleanup.json", BrandedRepairName = "branded-repair.json";
   /// <summary>
   /// Administrators owns every object; LocalSystem and Administrators get full control, inherited
   /// by folders and files. Each ACL below adds its readers to this.
@@ -479,6 +479,9 @@ internal static class ArkTunNativeSecurity {
   internal static string ReadBrandedCleanup(string codeDir) { return ReadRecord(codeDir, BrandedCleanupName); }
   internal static void SaveBrandedCleanup(string codeDir, string json) { WriteRecord(codeDir, BrandedCleanupName, json, true); }
   internal static void ClearBrandedCleanup(string codeDir) { ClearRecord(codeDir, BrandedCleanupName); }
+  internal static string ReadBrandedRepair(string codeDir) { return ReadRecord(codeDir, BrandedRepairName); }
+  internal static void WriteBrandedRepair(string codeDir, string json) { WriteRecord(codeDir, BrandedRepairName, json, false); }
+  internal static void ClearBrandedRepair(string codeDir) { ClearRecord(codeDir, BrandedRepairName); }
   internal static string ReadSpeedCleanup(string codeDir) { return ReadRecord(codeDir, SpeedCleanupName); }
   internal static void SaveSpeedCleanup(string codeDir, string json) { WriteRecord(codeDir, SpeedCleanupName, json, true); }
   internal static void ClearSpeedCleanup(string codeDir) { ClearRecord(codeDir, SpeedCleanupName); }
