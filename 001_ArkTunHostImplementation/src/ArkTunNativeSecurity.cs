@@ -431,13 +431,13 @@ internal static class ArkTunNativeSecurity {
   }
 
   /// <summary>
-  /// The host has already confined requested to codeDir's core library; it is handed to
-  /// LoadLibraryEx only when an intact manifest lists it. Its hash is read with read sharing,
-  /// beside the host's pin.
+  /// The host has already confined requested to codeDir's core library; that file's full path,
+  /// the one the host pinned, is handed to LoadLibraryEx only when an intact manifest lists it.
+  /// Its hash is read with read sharing, beside the host's pin.
   /// </summary>
   internal static string ResolveTrustedLibrary(string requested, string codeDir) {
     if (!TrustedManifest(codeDir, null).Files.ContainsKey(ArkTunNativeDeployment.CoreLibrary)) throw new IOException("TUN_UNTRUSTED_LIBRARY_MANIFEST");
-    return requested;
+    return Path.Combine(codeDir, ArkTunNativeDeployment.CoreLibrary);
   }
 
   private static string RecordPath(string codeDir, string name) { return Path.Combine(ArkTunNativeDeployment.Full(codeDir) + "-Staging", name); }
