@@ -17,6 +17,8 @@ public static partial class ArkTunNativeDeployment {
       RemoveUninstallServices();ArkTunFirewallImplementation.SystemStackFirewall.Remove(Path.Combine(codeDir,ServiceExe));
       var removal=new ArkUninstallProductData.Removal();var code=ExistingManifestCodeDir(codeDir,ArkTunNativePaths.PreviousBrandedCodeDir);
       if(code!=null){
+        // The deployment's seal and pending marker go too, so the staging directory can empty.
+        foreach(var name in new[]{ArkTunNativeSecurity.SealName,ArkTunNativeSecurity.PendingName})removal.DeleteFile(Path.Combine(code+"-Staging",name));
         // Snapshots are matched against the hashes of the code files, so they go while those files
         // are still there. State files other than the branded ones (a conflict journal) keep their
         // directories.

@@ -23,7 +23,7 @@ internal static class ArkTunNativeSecurity {
   private const uint FileShareRead = 1, FileShareAll = 7, OpenExisting = 3, OpenAlways = 4;
   private const uint FileFlagBackupSemantics = 0x02000000, FileFlagOpenReparsePoint = 0x00200000;
   private const int FileDispositionInfo = 4, MaximumEntries = 50000, MaximumManifestBytes = 65536, MaximumRecordBytes = 1048576;
-  private const string ManifestName = "trusted-files.json", PendingName = "deployment.pending", SealName = "verified-manifest.json";
+  internal const string ManifestName = "trusted-files.json", PendingName = "deployment.pending", SealName = "verified-manifest.json";
   private const string LegacyMigrationName = "legacy-migration.json", FlatMigrationName = "flat-migration.json";
   private const string BrandedCleanupName = "branded-cleanup.json", SpeedCleanupName = "speed-cleanup.json", BrandedRepairName = "branded-repair.json";
   /// <summary>
