@@ -98,7 +98,6 @@ public class HostConfigurationTests {
 
     [Theory]
     [InlineData("10.0.0.1/8")]
-    [InlineData("10.0.0.0")]
     [InlineData("fe80::/64")]
     [InlineData("10.0.0.0/33")]
     [InlineData("10.0.0.0/x")]

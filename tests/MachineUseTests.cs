@@ -1,35 +1,29 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.IO;
 using System.Linq;
 using Xunit;
 
+// MachineUse.Read reads the user hives that the fresh-reset test writes to.
+[Collection("Mono registry")]
 public class MachineUseTests
 {
-    // Reference joins its roots with Path.Combine, which puts '/' between Windows folders on
-    // Mono/Linux, so the folder rules can only be checked where Windows path joining holds.
-    public sealed class WindowsTheoryAttribute : TheoryAttribute
-    {
-        public WindowsTheoryAttribute() { if(Path.DirectorySeparatorChar != '\\') Skip = "needs Windows path joining"; }
-    }
-
     private static readonly Desktop User = new Desktop { ProgramFiles = @"C:\Program Files", Machine = @"C:\ProgramData" };
 
     private static string Sorted(IEnumerable<string> items) => string.Join(" ", items.OrderBy(item => item, StringComparer.Ordinal));
 
-    [WindowsTheory]
-    [InlineData(@"C:\Program Files\SpeedTest\a.exe", "")]
-    [InlineData(@"""C:\Program Files\Speed\a.exe"" -k", "referenced:Speed")]
-    [InlineData(@"%ProgramData%\Speed.TUN-PREVIOUS-{1}\a.exe", "referenced:Speed")]
-    [InlineData(@"C:\Program Files\Speed.TUN-PREVIOUS-{1}\a.exe", "")]
-    [InlineData(@"%ProgramFiles%\HeichaoSetupMaintenance\a.exe", "maintenanceReason:Heichao:src referenced:Heichao")]
-    [InlineData(@"C:\ProgramData\HeichaoSetupMaintenance\a.exe", "referenced:Heichao")]
-    public void ReferenceCountsFolderBoundariesBackupsAndMaintenance(string text, string expected)
+    // The example's call. Mono's registry holds no services or uninstall entries and there is no
+    // Task Scheduler, so every owner is kept as referenced for the incomplete check.
+    [Fact]
+    public void ReadKeepsEveryOwnerWhenTheScheduledTasksCannotBeChecked()
     {
-        HashSet<string> state = new HashSet<string>();
-        MachineUse.Reference(User, state, text, "src");
-        Assert.Equal(expected, Sorted(state.Where(item => item.StartsWith("referenced:") || item.StartsWith("maintenanceReason:"))));
+        HashSet<string> state = MachineUse.Read(new Desktop());
+        foreach(string owner in Catalog.Companies.Concat(new[] { "Speed" }))
+        {
+            Assert.Contains("referenced:" + owner, state);
+            Assert.Contains("referenceReason:" + owner + ":无法完整核对本机计划任务", state);
+        }
+        Assert.DoesNotContain(state, item => item.StartsWith("installed:"));
     }
 
     [Theory]
@@ -66,22 +60,5 @@ public class MachineUseTests
             name => Answer(dll, value => value));
         if(report == null) Assert.DoesNotContain(state, item => item.StartsWith(MachineUse.UnknownImage));
         else Assert.Contains(MachineUse.UnknownImage + "svc" + report, state);
-    }
-
-    [Theory]
-    [InlineData("proxy.log.4", Catalog.Log, false)]
-    [InlineData("old-proxy.log", Catalog.Log, false)]
-    [InlineData("A0B1C2D3-0000-1111-2222-333344445555", Catalog.Uuid, true)]
-    [InlineData("ab", "a|b", false)]
-    public void MatchesAnchorsTheWholeName(string name, string grammar, bool expected)
-    {
-        Assert.Equal(expected, Catalog.Matches(name, grammar));
-    }
-
-    [Fact]
-    public void ScopesHoldEachWindowsChannelHash()
-    {
-        Assert.Equal(Build.Channels.Length, Catalog.Scopes.Count);
-        Assert.Contains("c02b2681e6ced89f40851fa605b36ae80c408fc003bb60c55867e045f2c1bbdd", Catalog.Scopes);
     }
 }

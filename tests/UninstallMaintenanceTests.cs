@@ -5,6 +5,7 @@ using System.Linq;
 using Microsoft.Win32;
 using Xunit;
 
+[Collection("Mono registry")]
 public class UninstallMaintenanceTests {
     const string Sid = "S-1-5-21-1-2-3-4242";
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Melvania";
