@@ -187,6 +187,8 @@ public class DeploymentTests {
     Assert.Equal("activeCore", reply(null, null));
     foreach (var bad in new Dictionary<string, object> { { "nonce", new string('b', 64) }, { "idle", true }, { "reason", null } })
       Assert.Equal("proofUnavailable", Assert.Throws<D.ControlledUpgradeDeferredException>(() => reply(bad.Key, bad.Value)).Reason);
+    // A host that never opens its pipe defers the upgrade too.
+    Assert.Equal("proofUnavailable", Assert.Throws<D.ControlledUpgradeDeferredException>(() => D.ExchangeControlledIdleProof(int.MaxValue, 0, 52, nonce)).Reason);
   }
 
   sealed class Control : D.IUninstallServiceControl {

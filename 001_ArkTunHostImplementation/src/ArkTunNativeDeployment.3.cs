@@ -24,7 +24,8 @@ public static partial class ArkTunNativeDeployment {
     using(var pipe=new NamedPipeClientStream(".",pipeName,PipeDirection.InOut,PipeOptions.Asynchronous,TokenImpersonationLevel.Anonymous)){
       // The pipe's server must be the expected process. Another process that created a pipe with
       // this name would report a different id and be rejected as identityMismatch.
-      pipe.Connect(1500);uint reportedId;if(!GetNamedPipeServerProcessId(pipe.SafePipeHandle,out reportedId)||(long)reportedId!=(long)processId)throw new ControlledUpgradeDeferredException("identityMismatch");
+      // A host that never opens its pipe lets the connect time out, which defers like the rest.
+      try{pipe.Connect(1500);}catch(TimeoutException){throw new ControlledUpgradeDeferredException("proofUnavailable");}uint reportedId;if(!GetNamedPipeServerProcessId(pipe.SafePipeHandle,out reportedId)||(long)reportedId!=(long)processId)throw new ControlledUpgradeDeferredException("identityMismatch");
       // The stopwatch starts before the write, so write time also counts against the single 1500
       // ms budget shared by all reads.
       var timeout=Stopwatch.StartNew();var request=Encoding.ASCII.GetBytes(nonce+"\n");var write=pipe.BeginWrite(request,0,request.Length,null,null);
