@@ -131,12 +131,13 @@ namespace ArkUninstallCleanupImplementation {
 
         /// <summary>
         /// Every ancestor up to the drive root stays open until Run ends, so none of them can be
-        /// renamed or replaced while the tree below is checked and deleted.
+        /// renamed or replaced while the tree below is checked and deleted. A handle with attribute
+        /// access alone takes no share access and blocks nothing, so list access (0x01) is asked too.
         /// </summary>
         private void PinAncestors(string path) {
             DirectoryInfo dir = new DirectoryInfo(path);
             while (dir != null) {
-                var handle = Open(dir.FullName, 0x00000080, true, 3);
+                var handle = Open(dir.FullName, 0x00000081, true, 3);
                 pins.Add(handle);
                 dir = dir.Parent;
             }
@@ -310,8 +311,11 @@ namespace ArkUninstallCleanupImplementation {
                     if (node.Directory) foreach (string raw in ChildPaths(node.Path, depth)) {
                         Node child = null;
                         // Children pinned earlier are matched by path. Entries that appeared after
-                        // pinning are pinned now and deleted like the rest.
-                        foreach (var pinned in node.Children) if (pinned.Handle != null && Equal(pinned.Path, raw)) { child = pinned; break; }
+                        // pinning are pinned now and deleted like the rest. A child already deleted
+                        // stays listed while another process holds a handle to it; its removal is
+                        // pending and it cannot be opened again, so it is skipped.
+                        foreach (var pinned in node.Children) if (Equal(pinned.Path, raw)) { child = pinned; break; }
+                        if (child != null && child.Handle == null) continue;
                         if (child == null) { child = PinTree(raw, depth + 1); node.Children.Add(child); }
                         DeleteTree(child, depth + 1);
                         discovered = true;
