@@ -600,7 +600,7 @@ namespace ArkTunHostImplementation
             SnapshotPendingKernelStderr();
             List<string> lines = new List<string>();
             long dropped;
-            lock (diagnosticGate) dropped = diagnosticDropped;
+            lock (diagnosticGate) { lines.AddRange(diagnosticRecent); dropped = diagnosticDropped; }
             return new Dictionary<string, object> {
                 { "lines", lines }, { "dropped", dropped }
             };
