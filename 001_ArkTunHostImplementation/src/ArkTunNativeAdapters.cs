@@ -901,7 +901,7 @@ public static class ArkTunNativeAdapters
         private const int retryDelayMs = 250;
         private const uint errorNotReady = 0x00000015u;
         private const uint errorBusy = 0x000000AAu;
-        private const uint errorNotFound = 0x000004A0u;
+        private const uint errorNotFound = 0x00000490u;
         private const uint errorRetry = 0x000004D5u;
         private const uint wmiNotFound = 0x80041002u;
 
