@@ -76,6 +76,8 @@ public static class ArkTunNativeEntryPoint {
     if (processId <= 0) return false;
     try { using (var process = System.Diagnostics.Process.GetProcessById(processId)) return !process.HasExited; }
     catch (ArgumentException) { return false; }
+    // A process of a more privileged account refuses the query, but it is still there.
+    catch (Win32Exception) { return true; }
   }
   /// <summary>
   /// Exit 0 unless the result holds "error", which must be a dictionary with stage, type and code.
@@ -254,9 +256,9 @@ public static class ArkTunNativeEntryPoint {
             result["verificationRecord"] = new Dictionary<string, object> { { "status", successful ? "success" : "failed" }, { "durationMs", stopwatch.ElapsedMilliseconds } };
           }
         }
-        // A failed record has already set trusted to false, so cleanup only follows a successful
-        // record.
-        if (request.recordVerified && (bool)result["trusted"]) ArkTunNativeDeployment.TryCleanupRetiredLegacyArtifacts();
+        // A failed record has already set trusted to false, and a result left in readiness mode
+        // recorded nothing, so cleanup only follows a successful record.
+        if (request.recordVerified && (bool)result["trusted"] && Equals(result["verificationMode"], "full")) ArkTunNativeDeployment.TryCleanupRetiredLegacyArtifacts();
         Console.WriteLine(Json.Serialize(result));
         // The result line is printed even when untrusted; only the exit code differs.
         return !(bool)result["trusted"] ? 1 : 0;
