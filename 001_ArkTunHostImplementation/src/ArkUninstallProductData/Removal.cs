@@ -425,6 +425,7 @@ namespace ArkUninstallProductData
         /// </summary>
         internal bool InspectOrDeleteEmptyDirectory(string path, bool clean)
         {
+            entries = 0;
             var empty = false;
             WithParent(path, (parent, name) => {
                 using (var handle = OpenChild(parent, name, path, RemovalAccess)) {
