@@ -50,6 +50,7 @@ public class MachineUseTests
     [InlineData(null, null, "（登记：无有效 ImagePath，SCM：无有效映像）")]
     [InlineData("!5", @"%X%\svc.exe", "（登记：Win32 5，SCM：映像位置未能核实）")]
     [InlineData(null, "svchost.exe -k netsvcs", "（登记：无有效 ImagePath，共享服务模块：Win32 2）", "!2")]
+    [InlineData("svchost.exe -k netsvcs", null, "（共享服务模块：Win32 2）", "!2")]
     [InlineData(null, @"%X%\host.exe", "（登记：无有效 ImagePath，共享服务模块：模块路径未能核实）", @"%X%\m.dll")]
     public void ServiceImagesFallBackSkipVanishedAndReportUnresolved(string registry, string scm, string report, string dll = null)
     {

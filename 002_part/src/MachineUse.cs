@@ -250,7 +250,7 @@ internal static class MachineUse
             // Control characters are stripped and the length is capped at 256, because this name
             // goes into state strings. Lookups still use the raw name.
             string display = new string(displayName.Where(character => !char.IsControl(character)).Take(256).ToArray());
-            string image = null;
+            string image = null; ConfiguredImage configured = null;
             string registryReason = "无有效 ImagePath"; string scmReason = "无有效映像";
             try { image = registryImage(displayName); }
             catch(Exception error) { registryReason = Code(error); }
@@ -258,7 +258,7 @@ internal static class MachineUse
             if(string.IsNullOrWhiteSpace(image))
                 try
                 {
-                    ConfiguredImage configured = scmImage(displayName);
+                    configured = scmImage(displayName);
                     image = configured.Command;
                     if(!string.IsNullOrWhiteSpace(image))
                     {
@@ -269,21 +269,6 @@ internal static class MachineUse
                         // still referenced below, but it is also flagged as unresolved.
                         if(expanded.Contains("%") || !KnownFile(target))
                             state.Add(UnknownImage + display + "（登记：" + registryReason + "，SCM：映像位置未能核实）");
-                    }
-                    // 0x20 is SERVICE_WIN32_SHARE_PROCESS. For shared or svchost services the
-                    // vendor code lives in ServiceDll, so that path is checked as well.
-                    if(!string.IsNullOrWhiteSpace(image) && (configured.Shared || Svchost.IsMatch(image)))
-                    {
-                        string svchostReason = null;
-                        try
-                        {
-                            string module = serviceDll(displayName);
-                            string path = string.IsNullOrWhiteSpace(module) ? "" : ExpandServiceLocations(user, module);
-                            Reference(user, state, path, "Windows 服务 " + display + " 的 ServiceDll 引用该位置");
-                            if(!KnownFile(path)) svchostReason = "模块路径未能核实";
-                        }
-                        catch(Exception error) { svchostReason = Code(error); }
-                        if(svchostReason != null) state.Add(UnknownImage + display + "（登记：" + registryReason + "，共享服务模块：" + svchostReason + "）");
                     }
                 }
                 catch(Win32Exception error)
@@ -299,6 +284,22 @@ internal static class MachineUse
                     scmReason = Code(error);
                     if(!string.IsNullOrWhiteSpace(image)) state.Add(UnknownImage + display + "（SCM 映像核验：" + scmReason + "）");
                 }
+            // 0x20 is SERVICE_WIN32_SHARE_PROCESS. For shared or svchost services, whether the
+            // image came from the registry or the SCM, the vendor code lives in ServiceDll, so
+            // that path is checked as well.
+            if(!string.IsNullOrWhiteSpace(image) && (configured != null && configured.Shared || Svchost.IsMatch(image)))
+            {
+                string svchostReason = null;
+                try
+                {
+                    string module = serviceDll(displayName);
+                    string path = string.IsNullOrWhiteSpace(module) ? "" : ExpandServiceLocations(user, module);
+                    Reference(user, state, path, "Windows 服务 " + display + " 的 ServiceDll 引用该位置");
+                    if(!KnownFile(path)) svchostReason = "模块路径未能核实";
+                }
+                catch(Exception error) { svchostReason = Code(error); }
+                if(svchostReason != null) state.Add(UnknownImage + display + (configured == null ? "（" : "（登记：" + registryReason + "，") + "共享服务模块：" + svchostReason + "）");
+            }
             if(string.IsNullOrWhiteSpace(image))
                 state.Add(UnknownImage + display + "（登记：" + registryReason + "，SCM：" + scmReason + "）");
             else
