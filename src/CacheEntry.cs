@@ -6,5 +6,5 @@ internal sealed class CacheEntry {
     /// <summary>
     /// Maps the JSON key "relativePath" onto this property.
     /// </summary>
-    [DataMember(Name = "relativePath")] public string Leaf { get; set; }
+    [DataMember(Name = "relativePath")] public string RelativePath { get; set; }
 }

@@ -71,10 +71,9 @@ internal static class MachineUse
             .Replace("%SYSTEMDRIVE%", Path.GetPathRoot(user.Machine).TrimEnd(new[] { '\\' }).ToUpperInvariant());
         foreach(string company in Owners)
         {
-            string companyPath = company;
             foreach(string root in new[] { user.ProgramFiles, user.Machine })
             {
-                foreach(string folder in new[] { companyPath, companyPath + "SetupMaintenance" })
+                foreach(string folder in new[] { company, company + "SetupMaintenance" })
                 {
                     string prefix = Path.Combine(root, folder).ToUpperInvariant();
                     int at = -1;
@@ -245,20 +244,20 @@ internal static class MachineUse
     private static readonly Regex Executable = new Regex("^\\s*(?:\"([^\"]+\\.exe)\"|([^\"]+?\\.exe))(?:\\s|$)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     internal static void ServiceImages(Desktop user, HashSet<string> state, IEnumerable<string> names, Func<string, string> registryImage, Func<string, ConfiguredImage> scmImage, Func<string, string> serviceDll)
     {
-        foreach(string displayName in names)
+        foreach(string name in names)
         {
             // Control characters are stripped and the length is capped at 256, because this name
             // goes into state strings. Lookups still use the raw name.
-            string display = new string(displayName.Where(character => !char.IsControl(character)).Take(256).ToArray());
+            string display = new string(name.Where(character => !char.IsControl(character)).Take(256).ToArray());
             string image = null; ConfiguredImage configured = null;
             string registryReason = "无有效 ImagePath"; string scmReason = "无有效映像";
-            try { image = registryImage(displayName); }
+            try { image = registryImage(name); }
             catch(Exception error) { registryReason = Code(error); }
             // The SCM is queried only when the registry gave no usable ImagePath.
             if(string.IsNullOrWhiteSpace(image))
                 try
                 {
-                    configured = scmImage(displayName);
+                    configured = scmImage(name);
                     image = configured.Command;
                     if(!string.IsNullOrWhiteSpace(image))
                     {
@@ -292,7 +291,7 @@ internal static class MachineUse
                 string svchostReason = null;
                 try
                 {
-                    string module = serviceDll(displayName);
+                    string module = serviceDll(name);
                     string path = string.IsNullOrWhiteSpace(module) ? "" : ExpandServiceLocations(user, module);
                     Reference(user, state, path, "Windows 服务 " + display + " 的 ServiceDll 引用该位置");
                     if(!KnownFile(path)) svchostReason = "模块路径未能核实";
