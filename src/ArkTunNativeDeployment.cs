@@ -280,8 +280,7 @@ public static partial class ArkTunNativeDeployment {
         // codeDir.
         File.WriteAllText(Path.Combine(snapshot, "trusted-files.json"), new JavaScriptSerializer().Serialize(manifest), new UTF8Encoding(false));
       });
-      string signedManifest = Path.Combine(snapshot, "trusted-files.json");
-      operations.PublishFile(signedManifest, Path.Combine(codeDir, "trusted-files.json"));
+      operations.PublishFile(Path.Combine(snapshot, "trusted-files.json"), Path.Combine(codeDir, "trusted-files.json"));
     }
   }
 
