@@ -25,7 +25,7 @@ public static partial class ArkTunNativeDeployment {
       // The pipe's server must be the expected process. Another process that created a pipe with
       // this name would report a different id and be rejected as identityMismatch.
       // A host that never opens its pipe lets the connect time out, which defers like the rest.
-      try{pipe.Connect(1500);}catch(TimeoutException){throw new ControlledUpgradeDeferredException("proofUnavailable");}uint reportedId;if(!GetNamedPipeServerProcessId(pipe.SafePipeHandle,out reportedId)||(long)reportedId!=(long)processId)throw new ControlledUpgradeDeferredException("identityMismatch");
+      try{pipe.Connect(1500);}catch(TimeoutException){throw new ControlledUpgradeDeferredException("proofUnavailable");}uint reportedId;if(!GetNamedPipeServerProcessId(pipe.SafePipeHandle,out reportedId)||reportedId!=processId)throw new ControlledUpgradeDeferredException("identityMismatch");
       // The stopwatch starts before the write, so write time also counts against the single 1500
       // ms budget shared by all reads.
       var timeout=Stopwatch.StartNew();var request=Encoding.ASCII.GetBytes(nonce+"\n");var write=pipe.BeginWrite(request,0,request.Length,null,null);
@@ -60,8 +60,8 @@ public static partial class ArkTunNativeDeployment {
   internal static bool IsBrandedBaseline(string baseline){return baseline=="previousBranded50"||baseline=="branded50"||baseline=="branded51";}
   private static IOException UnconfirmedRepair(){return new IOException("TUN_PROTECTED_REPAIR_UNCONFIRMED");}
   internal static void AssertProtectionHost(string code,bool shared,int hostPid){
-    // Only registration states 2 or 3 with an owned display name are accepted.
-    var name=shared?LegacySharedServiceName:ServiceName;var exe=shared?LegacySharedServiceExe:ServiceExe;string display;var registrationState=ReadTrustedServiceRegistration(code,name,exe,out display);if((registrationState!=2&&registrationState!=3)||!IsOwnedLegacyServiceDisplayName(display))throw UnconfirmedRepair();
+    // Only start types 2 or 3 with an owned display name are accepted.
+    var name=shared?LegacySharedServiceName:ServiceName;var exe=shared?LegacySharedServiceExe:ServiceExe;string display;var startType=ReadTrustedServiceRegistration(code,name,exe,out display);if((startType!=2&&startType!=3)||!IsOwnedLegacyServiceDisplayName(display))throw UnconfirmedRepair();
     var expectedPath=Path.Combine(code,exe);
     using(var expectedService=new ControlledProcess(ControlledServicePid(name),expectedPath)){
       using(var observed=new ControlledProcess(hostPid,expectedPath)){
@@ -76,13 +76,13 @@ public static partial class ArkTunNativeDeployment {
   }
   private static string BrandedSource(string baseline){if(!IsBrandedBaseline(baseline))throw UnconfirmedRepair();return baseline=="previousBranded50"?ArkTunNativePaths.PreviousBrandedCodeDir:ArkTunNativePaths.CodeDir;}
   private static string ObservedBrandedBaseline(string sid,int protocol){
-    // A speed registration that is absent, or in any state other than 2 or 3, gives no baseline.
-    uint registrationState;var registration=ReadSpeedRegistration(out registrationState);if(registration==SpeedRegistration.Missing||(registrationState!=3&&registrationState!=2))return null;
-    var previous=registration==SpeedRegistration.Flat;var source=previous?ArkTunNativePaths.PreviousBrandedCodeDir:ArkTunNativePaths.CodeDir;var work=ArkTunNativePaths.WorkDir;
+    // A speed registration that is absent, or whose start type is not 2 or 3, gives no baseline.
+    uint startType;var registration=ReadSpeedRegistration(out startType);if(registration==SpeedRegistration.Missing||(startType!=3&&startType!=2))return null;
+    var previous=registration==SpeedRegistration.Flat;var source=previous?ArkTunNativePaths.PreviousBrandedCodeDir:ArkTunNativePaths.CodeDir;
     // A pending deployment, a pending flat migration or a conflict-recovery marker means the
     // install is mid-change, so no baseline is reported.
     if(source==null||ArkTunNativeSecurity.DeploymentPending(source)||HasPendingFlatMigration(source)||new NativeInstallationIdleProbe().MarkerExists(Path.Combine(source,"state"),"conflict-recovery.json"))return null;
-    var result=ArkTunNativeSecurity.Verify(source,work,sid,protocol,new System.Collections.Generic.Dictionary<string,string>());if(!ControlledDeploymentEligible(result,protocol))return null;
+    var result=ArkTunNativeSecurity.Verify(source,ArkTunNativePaths.WorkDir,sid,protocol,new System.Collections.Generic.Dictionary<string,string>());if(!ControlledDeploymentEligible(result,protocol))return null;
     return BrandedBaselineForProtocol(previous,(int)result["actualProtocol"]);
   }
   /// <summary>
@@ -175,8 +175,7 @@ public static partial class ArkTunNativeDeployment {
     // The legacy registration must report state 4, the service must be stopped, and no host
     // candidates may remain. Otherwise the legacy service counts as busy.
     if(legacyCodeDir==null||AssertServiceRegistration(legacyCodeDir,legacyServiceName,legacyServiceExe)!=4||!ServiceIsStoppedOrAbsent(legacyServiceName))throw new IOException("TUN_LEGACY_SERVICE_BUSY");
-    var idleProbe=new NativeInstallationIdleProbe();
-    if(!idleProbe.HostCandidatesAbsent(legacyServiceName))throw new IOException("TUN_LEGACY_SERVICE_BUSY");
+    if(!new NativeInstallationIdleProbe().HostCandidatesAbsent(legacyServiceName))throw new IOException("TUN_LEGACY_SERVICE_BUSY");
   }
   private static void AssertLegacyCannotStart(){
     var currentCode=ArkTunNativePaths.CodeDir;
@@ -199,7 +198,7 @@ public static partial class ArkTunNativeDeployment {
     // Query access is added only when the current configuration must be checked first.
     try{var service=OpenService(manager,serviceName,expectedCodeDir==null?2u:3u);if(service==IntPtr.Zero)throw NativeError();
     try{
-      if(expectedCodeDir!=null){string ignoredAccount;if(ReadTrustedServiceConfiguration(service,expectedCodeDir,expectedServiceExe??ServiceExe,out ignoredAccount)!=expectedStartType)throw new IOException("TUN_FLAT_MIGRATION_RECOVERY_UNCONFIRMED");}
+      if(expectedCodeDir!=null){string ignoredDisplayName;if(ReadTrustedServiceConfiguration(service,expectedCodeDir,expectedServiceExe??ServiceExe,out ignoredDisplayName)!=expectedStartType)throw new IOException("TUN_FLAT_MIGRATION_RECOVERY_UNCONFIRMED");}
       // The path is quoted so spaces in the directory do not split the command line. A null path
       // leaves the binary path unchanged.
       var newPath=newCodeDir==null?null:"\""+Path.Combine(newCodeDir,ServiceExe)+"\"";
@@ -234,11 +233,11 @@ public static partial class ArkTunNativeDeployment {
     return VerifiedForReuse(ArkTunNativeSecurity.Verify(checkpoint.TargetLegacyCodeDir,ArkTunNativePaths.LegacySharedWorkDir,userSid,48,new System.Collections.Generic.Dictionary<string,string>()),48);
   }
   private static bool RetainedLegacyStopped(LegacyMigrationCheckpoint checkpoint){
-    var identity=new NativeInstallationIdleProbe("installationControlledUpgrade",false);string retainedAccount;
-    // The retained service must report state 4, its account must equal its service name, and it
+    var identity=new NativeInstallationIdleProbe("installationControlledUpgrade",false);string retainedDisplayName;
+    // The retained service must report state 4, its display name must be its service name, and it
     // must be stopped with no host candidates.
-    if(ReadTrustedServiceRegistration(checkpoint.TargetLegacyCodeDir,checkpoint.TargetLegacyServiceName,checkpoint.TargetLegacyServiceExe,out retainedAccount)!=4
-      ||retainedAccount!=checkpoint.TargetLegacyServiceName||!ServiceIsStoppedOrAbsent(checkpoint.TargetLegacyServiceName)||!identity.HostCandidatesAbsent(checkpoint.TargetLegacyServiceName))return false;
+    if(ReadTrustedServiceRegistration(checkpoint.TargetLegacyCodeDir,checkpoint.TargetLegacyServiceName,checkpoint.TargetLegacyServiceExe,out retainedDisplayName)!=4
+      ||retainedDisplayName!=checkpoint.TargetLegacyServiceName||!ServiceIsStoppedOrAbsent(checkpoint.TargetLegacyServiceName)||!identity.HostCandidatesAbsent(checkpoint.TargetLegacyServiceName))return false;
     return RepairWorkspaceMarkersClear(ArkTunNativePaths.LegacySharedWorkDir,identity);
   }
   private static bool RepairWorkspaceMarkersClear(string directory,IInstallationIdleProbe probe){
@@ -256,8 +255,8 @@ public static partial class ArkTunNativeDeployment {
     if(!SupportsProtectedRepair(codeDir,protocol)||!MayVerifyLegacySpeedWithFence(codeDir,protocol))return false;
     try{
       var legacyCode=ArkTunNativePaths.LegacySharedCodeDir;
-      string account;var configurationState=ReadTrustedServiceRegistration(legacyCode,LegacySharedServiceName,LegacySharedServiceExe,out account);
-      if((configurationState!=2&&configurationState!=3)||!IsOwnedLegacyServiceDisplayName(account))return false;
+      string display;var startType=ReadTrustedServiceRegistration(legacyCode,LegacySharedServiceName,LegacySharedServiceExe,out display);
+      if((startType!=2&&startType!=3)||!IsOwnedLegacyServiceDisplayName(display))return false;
       AssertLegacyRecoveryComplete(legacyCode);
       return VerifiedForReuse(ArkTunNativeSecurity.Verify(legacyCode,ArkTunNativePaths.LegacySharedWorkDir,userSid,48,new System.Collections.Generic.Dictionary<string,string>()),48);
     }catch(Exception){return false;}
