@@ -60,11 +60,10 @@ public static partial class ArkTunNativeDeployment
                     start, source, null);
             start = 4u;
         }
-        Dictionary<string, string> original = new Dictionary<string, string>();
         // The source must verify for the original user before the service is re-enabled. If it
         // fails, the service stays disabled and the checkpoint remains for a later attempt.
         if (!FlatDeploymentEligible(ArkTunNativeSecurity.Verify(source, workDir,
-                checkpoint.OriginalUserSid, checkpoint.TargetProtocol, original),
+                checkpoint.OriginalUserSid, checkpoint.TargetProtocol, new Dictionary<string, string>()),
                 checkpoint.TargetProtocol))
             throw new IOException("TUN_FLAT_MIGRATION_RECOVERY_UNCONFIRMED");
         if (start != checkpoint.StartType)
@@ -319,8 +318,7 @@ public static partial class ArkTunNativeDeployment
                         ArkTunNativeSecurity.Hash(path));
             }
         }
-        var serializer = new JavaScriptSerializer();
-        ArkTunNativeSecurity.SaveBrandedCleanup(codeDir, serializer.Serialize(hashes));
+        ArkTunNativeSecurity.SaveBrandedCleanup(codeDir, new JavaScriptSerializer().Serialize(hashes));
     }
     private static bool EmptyRetiredDirectory(string path, bool clean,
         ArkUninstallProductData.Removal removal)
@@ -530,29 +528,29 @@ public static partial class ArkTunNativeDeployment
         string oldWork, string code, bool clean)
     {
         string oldRoot = Path.GetDirectoryName(old);
-        string recovery = ArkTunNativeSecurity.ReadBrandedCleanup(code);
+        string receipt = ArkTunNativeSecurity.ReadBrandedCleanup(code);
         bool changed = false;
         ArkUninstallProductData.Removal removal =
             new ArkUninstallProductData.Removal(200, 10000);
         string oldBootstrap = Path.Combine(oldRoot, "TunBootstrap");
         // The receipt is the name-to-hash map written by RecordRetiredBrandedFiles. With no
         // receipt, the bootstrap is only removed if empty, and no old file is deleted.
-        Dictionary<string, string> recoverableBootstrapHashes = recovery == null
+        Dictionary<string, string> receiptHashes = receipt == null
             ? null
             : new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(
-                recovery);
+                receipt);
         if (TryRetiredItem(delegate {
             return CleanRetiredBootstrap(oldRoot, clean,
-                recoverableBootstrapHashes, removal);
+                receiptHashes, removal);
         }))
             changed = true;
-        if (recovery != null && TryRetiredItem(delegate {
+        if (receipt != null && TryRetiredItem(delegate {
             return CleanRetiredSnapshots(old + "-Staging", false, clean,
-                recoverableBootstrapHashes, removal);
+                receiptHashes, removal);
         }))
             changed = true;
 
-        if (recovery != null && Directory.Exists(old) &&
+        if (receipt != null && Directory.Exists(old) &&
             TryRetiredItem(delegate {
                 ArkTunNativeSecurity.AssertRetiredDirectory(old);
                 return true;
@@ -565,8 +563,8 @@ public static partial class ArkTunNativeDeployment
                 string target = Path.GetDirectoryName(name).Length == 0
                     ? null : Path.Combine(code, name);
                 string hash;
-                if (!recoverableBootstrapHashes.TryGetValue(name, out hash) &&
-                    (target == null || !recoverableBootstrapHashes.TryGetValue(
+                if (!receiptHashes.TryGetValue(name, out hash) &&
+                    (target == null || !receiptHashes.TryGetValue(
                         VerifyRetiredCopyPrefix + name, out hash)))
                     continue;
                 string source = Path.Combine(old, name);
@@ -585,14 +583,14 @@ public static partial class ArkTunNativeDeployment
             }))
                 changed = true;
         // The parent root is considered only when a receipt exists or this pass removed something.
-        if ((recovery != null || changed) &&
+        if ((receipt != null || changed) &&
             TryRetiredItem(delegate {
                 return EmptyRetiredDirectory(oldRoot, clean, removal);
             }))
             changed = true;
         // The receipt is cleared only by a clean pass after all three trees are gone. Otherwise it
         // stays for the next pass.
-        if (clean && recovery != null && !Directory.Exists(old) &&
+        if (clean && receipt != null && !Directory.Exists(old) &&
             !Directory.Exists(oldBootstrap) &&
             !Directory.Exists(old + "-Staging"))
             ArkTunNativeSecurity.ClearBrandedCleanup(code);
@@ -754,14 +752,14 @@ public static partial class ArkTunNativeDeployment
 
     private static SpeedReceipt NewSpeedReceipt(string old, string sid)
     {
-        string unused;
+        string pinnedPath;
         // The hashes are taken while old is pinned. The "code" entry records the final pinned
         // path.
-        using (ArkTunNativeSecurity.PinSpeedDirectory(old, out unused))
+        using (ArkTunNativeSecurity.PinSpeedDirectory(old, out pinnedPath))
             return new SpeedReceipt { Sid = sid, Manifest = ArkTunNativeSecurity.Hash(
                     Path.Combine(old, "trusted-files.json")), Image = ArkTunNativeSecurity.Hash(
                     Path.Combine(old, LegacySharedServiceExe)),
-                Directories = { { "code", unused } } };
+                Directories = { { "code", pinnedPath } } };
     }
     private static void RememberOwnedSpeed(string old)
     {
@@ -782,12 +780,12 @@ public static partial class ArkTunNativeDeployment
             ArkTunNativePaths.CodeDir);
         if (existing != null)
         {
-            SpeedReceipt valid = serializer.Deserialize<SpeedReceipt>(existing);
+            SpeedReceipt recorded = serializer.Deserialize<SpeedReceipt>(existing);
             // An identical receipt is already recorded.
-            if (valid.Sid == sid &&
-                valid.Manifest == receipt.Manifest &&
-                valid.Image == receipt.Image &&
-                valid.Directories["code"] == receipt.Directories["code"])
+            if (recorded.Sid == sid &&
+                recorded.Manifest == receipt.Manifest &&
+                recorded.Image == receipt.Image &&
+                recorded.Directories["code"] == receipt.Directories["code"])
                 return;
         }
         ArkTunNativeSecurity.SaveSpeedCleanup(ArkTunNativePaths.CodeDir,
