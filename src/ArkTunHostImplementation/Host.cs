@@ -977,7 +977,7 @@ namespace ArkTunHostImplementation
         void SaveConflictJournal(Guid token, List<ArkTunNativeAdapters.DisabledAdapter> adapters)
         {
             ArkTunNativeSecurity.AssertNoReparse(stateDir);
-            string natural = ConflictJournalPath;
+            string journal = ConflictJournalPath;
             string temporary = Path.Combine(
                 stateDir, "conflict-recovery." + Guid.NewGuid().ToString("N") + ".tmp");
             var entries = new List<object>();
@@ -993,11 +993,11 @@ namespace ArkTunHostImplementation
                     stream.Write(bytes, 0, bytes.Length);
                     stream.Flush(true);
                 }
-                if (File.Exists(natural)) {
-                    ArkTunNativeSecurity.AssertNoReparse(natural);
-                    File.Replace(temporary, natural, null);
+                if (File.Exists(journal)) {
+                    ArkTunNativeSecurity.AssertNoReparse(journal);
+                    File.Replace(temporary, journal, null);
                 } else {
-                    File.Move(temporary, natural);
+                    File.Move(temporary, journal);
                 }
             } finally {
                 if (File.Exists(temporary)) File.Delete(temporary);
@@ -1716,10 +1716,10 @@ namespace ArkTunHostImplementation
         /// </summary>
         private string VerifyLibrary(string requested)
         {
-            string root = Path.Combine(codeDir, "libspeed.dll");
-            if (!string.Equals(Path.GetFullPath(requested), root, StringComparison.OrdinalIgnoreCase))
+            string expected = Path.Combine(codeDir, "libspeed.dll");
+            if (!string.Equals(Path.GetFullPath(requested), expected, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("TUN_UNTRUSTED_LIBRARY_PATH");
-            if (libraryPins == null) libraryPins = PinLibrary(root);
+            if (libraryPins == null) libraryPins = PinLibrary(expected);
             try {
                 return ArkTunNativeSecurity.ResolveTrustedLibrary(requested, codeDir);
             } catch { if (!loaded) ReleaseLibraryPins(); throw; }
@@ -1807,7 +1807,7 @@ namespace ArkTunHostImplementation
         /// </summary>
         private void WarmDll()
         {
-            Stopwatch command = Stopwatch.StartNew();
+            Stopwatch watch = Stopwatch.StartNew();
             var stages = new Dictionary<string, object>();
             string value = "ERROR|TUN_DLL_WARMUP_FAILED";
             try { value = WarmDllResult(stages); }
@@ -1819,7 +1819,7 @@ namespace ArkTunHostImplementation
                 Write("host.warmup.json", json.Serialize(new Dictionary<string, object> {
                     { "requestId", request }, { "hostPid", Process.GetCurrentProcess().Id },
                     { "result", result }, { "success", result == "warmed" },
-                    { "durationMs", command.ElapsedMilliseconds }, { "stages", stages }
+                    { "durationMs", watch.ElapsedMilliseconds }, { "stages", stages }
                 }));
             } catch { }
             WriteStatus(value);
@@ -2068,16 +2068,16 @@ namespace ArkTunHostImplementation
             if (command == "LOGS") { WriteStatus("OK"); return; }
             if (command.StartsWith("START|", StringComparison.Ordinal)) { Start(command); return; }
             if (command.StartsWith("BYPASS|", StringComparison.Ordinal)) {
-                string encoded;
+                string bypass;
                 try {
-                    encoded = DecodeBypass(command.Substring(7));
+                    bypass = DecodeBypass(command.Substring(7));
                 } catch { WriteStatus("ERROR|BAD_COMMAND"); return; }
                 // The skip below applies only to an identical payload on a started core whose
                 // state is certain.
                 if (!ready) { DiagnosticCoreState("not-started", "BYPASS"); WriteStatus("ERROR|NOT_STARTED"); return; }
                 if (coreStarted &&
                     !coreStateUncertain &&
-                    string.Equals(appliedBypass, encoded, StringComparison.Ordinal))
+                    string.Equals(appliedBypass, bypass, StringComparison.Ordinal))
                 {
                     activeCommand.Trace("native-skipped", "already-applied");
                     WriteStatus("OK"); return;
@@ -2089,12 +2089,12 @@ namespace ArkTunHostImplementation
                 try {
                     activeCommand.Trace("native-enter");
                     int bypassResult;
-                    try { bypassResult = ArkNetNative.UpdateBypass(encoded); }
+                    try { bypassResult = ArkNetNative.UpdateBypass(bypass); }
                     catch { activeCommand.Trace("native-return", "exception"); throw; }
                     activeCommand.Trace("native-return",
                                         bypassResult == 0 ? "ok" : "error");
                     if (bypassResult == 0 && coreStarted && !coreStateUncertain)
-                        appliedBypass = encoded;
+                        appliedBypass = bypass;
                     NativeResult(bypassResult, false);
                 } catch (EntryPointNotFoundException) {
                     WriteStatus("ERROR|BYPASS_UNSUPPORTED");
@@ -2151,13 +2151,13 @@ namespace ArkTunHostImplementation
                 }
                 // PROTECT, MODE and NODE invalidate the applied bypass and stop the core on native
                 // failure. TRAFFIC and URLTEST do neither.
-                bool repriceBypass = command == "PROTECT" ||
+                bool invalidatesBypass = command == "PROTECT" ||
                     command.StartsWith("MODE|", StringComparison.Ordinal) ||
                     command.StartsWith("NODE|", StringComparison.Ordinal);
-                if (repriceBypass && coexistenceRoutes != null) {
+                if (invalidatesBypass && coexistenceRoutes != null) {
                     WriteStatus("ERROR|TUN_COEXISTENCE_ACTIVE"); return;
                 }
-                if (repriceBypass)
+                if (invalidatesBypass)
                     appliedBypass = null;
                 try {
                     if (command == "PROTECT") {
@@ -2186,14 +2186,14 @@ namespace ArkTunHostImplementation
                         long delay;
                         // Plain "URLTEST" (7 characters) tests with an empty target. "URLTEST|x"
                         // uses the text after the bar.
-                        int testUrl = ArkNetNative.UrlTest(command.Length > 7 ? command.Substring(8).Trim() : "", out delay);
-                        if (testUrl != 0) NativeResult(testUrl, false);
+                        int urlTestResult = ArkNetNative.UrlTest(command.Length > 7 ? command.Substring(8).Trim() : "", out delay);
+                        if (urlTestResult != 0) NativeResult(urlTestResult, false);
                         else WriteStatus("OK|" + delay);
                     }
                 } catch (StatusPublicationException) { throw; }
                 catch (Exception problem) {
                     Diagnostic("native-command-failed:" + problem.Message);
-                    if (repriceBypass) ResetAfterFailure();
+                    if (invalidatesBypass) ResetAfterFailure();
                     WriteStatus("ERROR|START_FAILED:" + problem.Message);
                 }
                 return;
@@ -2295,13 +2295,13 @@ namespace ArkTunHostImplementation
                 string startupBypass = null;
                 if (parts.Length >= 4) {
                     try {
-                        string encoded = DecodeBypass(parts[3]);
-                        int bypassResult = ArkNetNative.UpdateBypass(encoded);
+                        string bypass = DecodeBypass(parts[3]);
+                        int bypassResult = ArkNetNative.UpdateBypass(bypass);
                         if (bypassResult != 0) {
                             NativeResult(bypassResult, true);
                             return;
                         }
-                        startupBypass = encoded;
+                        startupBypass = bypass;
                     } catch (EntryPointNotFoundException) {
                         if ((parts.Length == 5 && parts[4] == "1") ||
                             safe.IndexOf("\"bypass-list\"", StringComparison.Ordinal) >= 0) {
@@ -2353,11 +2353,11 @@ namespace ArkTunHostImplementation
                         if (exactAdapter == null)
                             throw new IOException("TUN_COEXISTENCE_ARK_ADAPTER_NOT_READY");
                         coexistenceRoutes = routes;
-                        int exemption = coexistenceRoutes.Install(exactAdapter.Id, exactAdapter.Index);
+                        int interfaceIndex = coexistenceRoutes.Install(exactAdapter.Id, exactAdapter.Index);
                         activeTunAdapter = exactAdapter;
                         appliedBypass = startupBypass;
                         Diagnostic("coexistence-routes-installed:interfaceIndex=" +
-                                   exemption + " count=" + coexistenceRoutes.Count);
+                                   interfaceIndex + " count=" + coexistenceRoutes.Count);
                     }
                     if (nativeStart == 0 && capture != null && routes == null) {
                         if (trace != null) trace.Trace("adapter-confirm-enter");
