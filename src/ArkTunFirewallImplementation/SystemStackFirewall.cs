@@ -42,19 +42,19 @@ namespace ArkTunFirewallImplementation
         }
         private static void Apply(string executable, bool remove) {
             // The full path is part of the name, so each install location gets its own rule.
-            var single = "sing-tun (" + executable + ")";
+            var ruleName = "sing-tun (" + executable + ")";
             object policy = null, rules = null, rule = null;
             try {
                 policy = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true));
                 rules = Invoke(policy, "Rules", BindingFlags.GetProperty);
-                try { rule = Invoke(rules, "Item", BindingFlags.InvokeMethod, single); }
+                try { rule = Invoke(rules, "Item", BindingFlags.InvokeMethod, ruleName); }
                 catch (Exception error) { if (error.HResult != RuleNotFound) throw; }
                 if (remove) {
                     // Deletes only a rule whose application, description, direction, action and
                     // protocol all match. Any other rule with that name is left alone.
                     if (rule != null && OwnedRule(executable, Get(rule, "ApplicationName") as string, Get(rule, "Description") as string) &&
                         Equals(Get(rule, "Direction"), Inbound) && Equals(Get(rule, "Action"), Allow) && Equals(Get(rule, "Protocol"), Tcp))
-                        Invoke(rules, "Remove", BindingFlags.InvokeMethod, single);
+                        Invoke(rules, "Remove", BindingFlags.InvokeMethod, ruleName);
                     return;
                 }
                 if (rule != null) {
@@ -66,7 +66,7 @@ namespace ArkTunFirewallImplementation
                     return;
                 }
                 rule = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule", true));
-                Invoke(rule, "Name", BindingFlags.SetProperty, single);
+                Invoke(rule, "Name", BindingFlags.SetProperty, ruleName);
                 Invoke(rule, "Description", BindingFlags.SetProperty, Owner(executable));
                 Invoke(rule, "ApplicationName", BindingFlags.SetProperty, executable);
                 Invoke(rule, "Protocol", BindingFlags.SetProperty, Tcp);
