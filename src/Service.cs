@@ -54,17 +54,17 @@ public static partial class ArkTunNativeDeployment {
   }
 
   private sealed partial class bh {
-    internal void kj(Dictionary<string, object> verification) {
+    internal void UpgradeForRuntimeMigration(Dictionary<string, object> verification) {
       // Only installations that need runtime migration go through the controlled upgrade.
       if (!ArkTunNativeDeployment.NeedsRuntimeMigration(verification)) return;
       timings.Run("installationControlledUpgrade", delegate () {
-        var service = new ArkTunNativeDeployment.NativeInstallationIdleProbe(
+        var probe = new ArkTunNativeDeployment.NativeInstallationIdleProbe(
           "installationControlledUpgrade", false);
         // A stopped or absent service is not enough to replace files. Leftover native hosts or
         // unexcluded shells still defer with "postStopBusy".
-        if (service.ServiceStoppedOrAbsent()) {
-          if (!ArkTunNativeDeployment.InstallationNativeCandidatesAbsent(service) ||
-              !ArkTunNativeDeployment.InstallationShellCandidatesExcluded(service)) {
+        if (probe.ServiceStoppedOrAbsent()) {
+          if (!ArkTunNativeDeployment.InstallationNativeCandidatesAbsent(probe) ||
+              !ArkTunNativeDeployment.InstallationShellCandidatesExcluded(probe)) {
             throw new ArkTunNativeDeployment.ControlledUpgradeDeferredException("postStopBusy", null);
           }
           // Stopped and unoccupied, so there is no running service to upgrade under control, and
@@ -90,55 +90,49 @@ public static partial class ArkTunNativeDeployment {
     }
   }
 
-  private sealed class bi {
+  private sealed class IdleCheckStep {
     public bool idle;
-    public ArkTunNativeDeployment.bh kl;
-    public bi() {
-    }
-    internal void km() {
+    public ArkTunNativeDeployment.bh installation;
+    internal void CheckIdle() {
       // A clean-state recheck takes priority over the shell fence. With neither, no recheck
       // function is passed.
       idle = ArkTunNativeDeployment.InstallationIdle(
-          kl.workDir,
+          installation.workDir,
           new ArkTunNativeDeployment.NativeInstallationIdleProbe(),
-          kl.idleDiagnostic,
-          kl.clean == null
-            ? kl.shellFence == null
+          installation.idleDiagnostic,
+          installation.clean == null
+            ? installation.shellFence == null
               ? null
-              : (Func<bool>)(() => kl.shellFence.ExcludesShells("installationIdleCheck"))
-            : (Func<bool>)(() => kl.clean.Recheck("installationIdleCheck")));
+              : (Func<bool>)(() => installation.shellFence.ExcludesShells("installationIdleCheck"))
+            : (Func<bool>)(() => installation.clean.Recheck("installationIdleCheck")));
         // A busy installation postpones preparation rather than failing it, so the details explain
         // what was still occupied.
         if (!idle) {
-          throw new ArkTunNativeDeployment.InstallPreparationDeferredException(kl.idleDiagnostic.Details());
+          throw new ArkTunNativeDeployment.InstallPreparationDeferredException(installation.idleDiagnostic.Details());
         }
     }
   }
 
-  private sealed class bj {
+  private sealed class RecordVerifiedStep {
     public Dictionary<string, object> reusable;
-    public ArkTunNativeDeployment.bi kn;
-    public bj() {
-    }
+    public ArkTunNativeDeployment.IdleCheckStep idleStep;
     /// <summary>
     /// Reuses the already verified result, so the manifest records exactly what was checked.
     /// </summary>
-    internal void ko() {
+    internal void MarkVerified() {
       ArkTunNativeSecurity.MarkVerifiedManifest(
-        kn.kl.codeDir, kn.kl.workDir, kn.kl.userSid, kn.kl.protocol, kn.kl.expected, reusable);
+        idleStep.installation.codeDir, idleStep.installation.workDir, idleStep.installation.userSid, idleStep.installation.protocol, idleStep.installation.expected, reusable);
     }
   }
 
-  private sealed class bk {
+  private sealed class UpgradeStep {
     public ArkTunNativeDeployment.NativeControlledInstallUpgradeOperations operations;
-    public ArkTunNativeDeployment.bj kp;
-    public bk() {
-    }
-    internal Dictionary<string, object> kq() {
+    public ArkTunNativeDeployment.RecordVerifiedStep recordStep;
+    internal Dictionary<string, object> Upgrade() {
       // Upgrade findings go into the idle diagnostic's ControlledUpgrade section, so one
       // diagnostic covers both checks.
       return ArkTunNativeDeployment.ControlledInstallUpgrade(
-        operations, kp.kn.kl.protocol, kp.kn.kl.idleDiagnostic.ControlledUpgrade,
+        operations, recordStep.idleStep.installation.protocol, recordStep.idleStep.installation.idleDiagnostic.ControlledUpgrade,
         false, false);
     }
   }
@@ -154,10 +148,10 @@ public static partial class ArkTunNativeDeployment {
   private sealed partial class bh : IPreparedInstallation {
     public DeploymentTimings timings; public string workDir, codeDir, userSid; public int protocol; public Dictionary<string, string> expected;
     public InstallationIdleDiagnostic idleDiagnostic; public CleanInstallShellScope clean; public LegacySpeedShellFence shellFence;
-    public bool Idle() { var check = new bi { kl = this }; check.km(); return check.idle; }
-    public Dictionary<string, object> Upgrade(IControlledInstallUpgradeOperations operations) { return new bk { operations = (NativeControlledInstallUpgradeOperations)operations, kp = new bj { kn = new bi { kl = this } } }.kq(); }
-    public void Record(Dictionary<string, object> reusable) { new bj { reusable = reusable, kn = new bi { kl = this } }.ko(); }
-    public void MigrateRuntime(Dictionary<string, object> verification) { kj(verification); }
+    public bool Idle() { var check = new IdleCheckStep { installation = this }; check.CheckIdle(); return check.idle; }
+    public Dictionary<string, object> Upgrade(IControlledInstallUpgradeOperations operations) { return new UpgradeStep { operations = (NativeControlledInstallUpgradeOperations)operations, recordStep = new RecordVerifiedStep { idleStep = new IdleCheckStep { installation = this } } }.Upgrade(); }
+    public void Record(Dictionary<string, object> reusable) { new RecordVerifiedStep { reusable = reusable, idleStep = new IdleCheckStep { installation = this } }.MarkVerified(); }
+    public void MigrateRuntime(Dictionary<string, object> verification) { UpgradeForRuntimeMigration(verification); }
   }
 
   /// <summary>
