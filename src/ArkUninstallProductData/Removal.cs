@@ -187,11 +187,11 @@ namespace ArkUninstallProductData
             ValidateName(name, path);
             // NUL-terminated copy. Length counts bytes without the terminator, so 255 characters
             // give 510, which fits a ushort.
-            var unicodePath = Marshal.StringToHGlobalUni(name);
+            var unicodeName = Marshal.StringToHGlobalUni(name);
             var unicodePtr = IntPtr.Zero;
             try {
                 var unicode = new UnicodeString {
-                    Buffer = unicodePath,
+                    Buffer = unicodeName,
                     Length = (ushort)(name.Length * 2),
                     MaximumLength = (ushort)((name.Length + 1) * 2)
                 };
@@ -231,7 +231,7 @@ namespace ArkUninstallProductData
                 // Freeing IntPtr.Zero does nothing, so this still works when allocation stopped
                 // midway.
                 Marshal.FreeHGlobal(unicodePtr);
-                Marshal.FreeHGlobal(unicodePath);
+                Marshal.FreeHGlobal(unicodeName);
             }
         }
 
@@ -366,32 +366,32 @@ namespace ArkUninstallProductData
             if (depth > MaximumDepth) throw WithDiagnostic(new IOException("UNINSTALL_TREE_LIMIT"), "validate", path);
             using (var handle = OpenChild(parent, name, path, RemovalAccess)) {
                 if (handle == null) return false;
-                var nonBlocking = true;
+                var listChildren = true;
                 int? lastError = null;
                 var retryStarted = -1L;
                 while (true) {
                     CheckBudget("delete", path, lastError, retryStarted);
-                    var status = ReadAttributes(handle, path);
-                    var reparse = (status & ReparsePoint) != 0;
-                    var isDirectory = (status & Directory) != 0;
+                    var attributes = ReadAttributes(handle, path);
+                    var reparse = (attributes & ReparsePoint) != 0;
+                    var isDirectory = (attributes & Directory) != 0;
                     if (!reparse && expectedDirectory != null && expectedDirectory.Value != isDirectory) {
                         throw WithDiagnostic(new IOException("UNINSTALL_UNSAFE_OBJECT"), "validate", path);
                     }
                     // Children are listed on the first pass and after a not-empty failure, not
                     // after a sharing or access error.
-                    if (nonBlocking && isDirectory && !reparse) {
+                    if (listChildren && isDirectory && !reparse) {
                         foreach (var child in ReadNames(handle, path, lastError)) {
                             // Progress on a child restarts this entry's retry window.
                             if (Remove(handle, child, path + "\\" + child, depth + 1, null)) retryStarted = -1L;
                         }
                     }
                     CheckBudget("delete", path, lastError, retryStarted);
-                    var marked = MarkDeleted(handle, status);
+                    var marked = MarkDeleted(handle, attributes);
                     if (marked == 0) return true;
                     // 145 is directory not empty: a child may still be delete-pending or newly
                     // created, so the directory is listed again and retried.
-                    nonBlocking = isDirectory && !reparse && marked == 145;
-                    if (!IsTemporary(marked) && !nonBlocking) throw NativeError(marked, "delete", path);
+                    listChildren = isDirectory && !reparse && marked == 145;
+                    if (!IsTemporary(marked) && !listChildren) throw NativeError(marked, "delete", path);
                     lastError = marked;
                     WaitToRetry(ref retryStarted);
                 }
