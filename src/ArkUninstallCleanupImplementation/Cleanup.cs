@@ -430,10 +430,10 @@ namespace ArkUninstallCleanupImplementation {
                 ulong expectedParentTime;
                 if (!ulong.TryParse(Text(plan, "parentCreationTime"), out expectedParentTime) || expectedParentTime == 0) throw new IOException("UNINSTALL_INVALID_PARENT");
                 if (!plan.TryGetValue("protectedRoots", out object rawRoots) || !(rawRoots is object[])) throw new IOException("UNINSTALL_INVALID_PLAN");
-                object[] roots0 = (object[])rawRoots;
-                if (roots0.Length > 32) throw new IOException("UNINSTALL_INVALID_PLAN");
+                object[] roots = (object[])rawRoots;
+                if (roots.Length > 32) throw new IOException("UNINSTALL_INVALID_PLAN");
                 var protectedRoots = new List<string>();
-                foreach (object raw in roots0) { if (!(raw is string)) throw new IOException("UNINSTALL_INVALID_PLAN"); protectedRoots.Add((string)raw); }
+                foreach (object raw in roots) { if (!(raw is string)) throw new IOException("UNINSTALL_INVALID_PLAN"); protectedRoots.Add((string)raw); }
                 ValidateTarget(app, protectedRoots.ToArray());
                 PinAncestors(Path.GetDirectoryName(app));
                 target = PinTree(app, 0);
