@@ -178,17 +178,17 @@ public static class ArkAccelerationConflictProbe {
         }
 
         public IEnumerable<AdapterRecord> ReadAdapters() {
-            foreach (NetworkInterface interface_ in NetworkInterface.GetAllNetworkInterfaces()) {
+            foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces()) {
                 List<AddressRecord> addresses = new List<AddressRecord>();
-                foreach (UnicastIPAddressInformation unicast in interface_.GetIPProperties().UnicastAddresses) {
+                foreach (UnicastIPAddressInformation unicast in networkInterface.GetIPProperties().UnicastAddresses) {
                     addresses.Add(new AddressRecord {
                         Address = unicast.Address,
                         Mask = unicast.Address.AddressFamily == AddressFamily.InterNetwork ? unicast.IPv4Mask : null
                     });
                 }
                 yield return new AdapterRecord {
-                    Name = interface_.Name, Description = interface_.Description,
-                    Type = interface_.NetworkInterfaceType.ToString(), Status = interface_.OperationalStatus.ToString(),
+                    Name = networkInterface.Name, Description = networkInterface.Description,
+                    Type = networkInterface.NetworkInterfaceType.ToString(), Status = networkInterface.OperationalStatus.ToString(),
                     Addresses = addresses
                 };
             }
