@@ -281,13 +281,13 @@ public static class ArkTunNativeAdapters
             if (first == null) return "released";
             if (IsSharedTun(first)) return "shared";
             if (!MatchesResetAdapter(first, guid, index)) return "unconfirmed";
-            bool confirmedAdmin;
+            bool ownAddress;
             // Any capture route on an interface family with a usable address means the adapter is
             // still carrying traffic, so it is left alone.
-            if (CaptureRoutes(first, out confirmedAdmin, true).Count > 0) return "active";
+            if (CaptureRoutes(first, out ownAddress, true).Count > 0) return "active";
             // The out flag is true only when the adapter holds one of the app's own /30 addresses.
             // Without one, the adapter is reported as released rather than disabled.
-            if (!confirmedAdmin) return "released";
+            if (!ownAddress) return "released";
             if (HasActiveResidueRoute(new Adapter { Instance = first, Index = index, Id = id })) return "active";
             // Identity is checked again after the route probes because the adapter can be replaced
             // between queries.
@@ -366,9 +366,9 @@ public static class ArkTunNativeAdapters
             || !Guid.TryParse(Value(adapter, "InterfaceGuid"), out actual)
             || id != actual || Number(adapter, "InterfaceIndex") != target.Index)
             throw new IOException("TUN_RESIDUE_CHANGED");
-        bool confirmedAdmin;
+        bool ownAddress;
         return Number(adapter, "InterfaceOperationalStatus") == 1
-            && (target.Shared || CaptureRoutes(adapter, out confirmedAdmin, false).Count > 0);
+            && (target.Shared || CaptureRoutes(adapter, out ownAddress, false).Count > 0);
     }
 
     /// <summary>
@@ -445,7 +445,7 @@ public static class ArkTunNativeAdapters
     /// </summary>
     private static bool ConfirmDisabled(DisabledAdapter target, long expires, bool requireAdminDown)
     {
-        long quiet = Math.Min(expires, NowMilliseconds() + 1500L);
+        long deadline = Math.Min(expires, NowMilliseconds() + 1500L);
         do
         {
             using (ManagementObject adapter = FindAdapter(target.Id))
@@ -456,9 +456,9 @@ public static class ArkTunNativeAdapters
                 if (!requireAdminDown && (adapter == null || Number(adapter, "InterfaceOperationalStatus") > 1))
                     return true;
             }
-            if (NowMilliseconds() >= quiet) break;
+            if (NowMilliseconds() >= deadline) break;
             Thread.Sleep(100);
-        } while (NowMilliseconds() < quiet);
+        } while (NowMilliseconds() < deadline);
         return false;
     }
 
@@ -682,8 +682,8 @@ public static class ArkTunNativeAdapters
                     if (adapter == null || Number(adapter, "InterfaceOperationalStatus") != 1)
                         continue;
                     uint index = Number(adapter, "InterfaceIndex");
-                    bool shared;
-                    HashSet<string> routes = CaptureRoutes(adapter, out shared);
+                    bool ownAddress;
+                    HashSet<string> routes = CaptureRoutes(adapter, out ownAddress);
                     if (routes.Count == 0) continue;
                     // Refreshed after the route query so the checks below see current state. An
                     // adapter that has disappeared is skipped.
@@ -699,7 +699,7 @@ public static class ArkTunNativeAdapters
                     Guid liveId;
                     // The flag from CaptureRoutes is true when the adapter holds the app's own /30
                     // address, so the app's own adapter is never disabled as a conflict.
-                    if (shared
+                    if (ownAddress
                         || Number(adapter, "InterfaceIndex") != index
                         || !Guid.TryParse(Value(adapter, "InterfaceGuid"), out liveId)
                         || liveId != id
@@ -834,8 +834,8 @@ public static class ArkTunNativeAdapters
             if (!MatchesIdentity(adapter)) return "identity-mismatch";
             if (Number(adapter, "InterfaceAdminStatus") != 1) return "admin-not-up";
             if (Number(adapter, "InterfaceOperationalStatus") != 1) return "oper-not-up";
-            bool confirmedAdmin;
-            HashSet<string> live = CaptureRoutes(adapter, out confirmedAdmin);
+            bool ownAddress;
+            HashSet<string> live = CaptureRoutes(adapter, out ownAddress);
             if (state != null)
             {
                 int matched = 0;
