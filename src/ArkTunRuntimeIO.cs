@@ -131,13 +131,13 @@ public static class ArkTunRuntimeIO
         string stateDirectory = FullPath(Path.Combine(codeDir, "state"));
         string target = Path.Combine(stateDirectory, "host.crash.Melvanialog");
         string pending = Path.Combine(stateDirectory, "host.crash.pending.Melvanialog");
-        byte[] event_ = EncodeHostCrash(occurredAt, exitCode);
+        byte[] crashRecord = EncodeHostCrash(occurredAt, exitCode);
         List<SafeFileHandle> parents = PinParents(stateDirectory);
         try
         {
             // An existing target is validated before it is replaced, so a link or hard-linked file
             // at that name aborts the write. A missing target (error 2) is accepted.
-            using (SafeFileHandle existing = CreateFile(target, 0x00000080u, 7u,
+            using (SafeFileHandle existing = CreateFile(target, FileReadAttributes, 7u,
                 IntPtr.Zero, OpenExisting,
                 FileAttributeNormal | FileFlagOpenReparsePoint,
                 IntPtr.Zero))
@@ -165,7 +165,7 @@ public static class ArkTunRuntimeIO
                 using (FileStream stream = new FileStream(handle, FileAccess.Write))
                 {
                     stream.SetLength(0);
-                    stream.Write(event_, 0, event_.Length);
+                    stream.Write(crashRecord, 0, crashRecord.Length);
                     // Flush(true) pushes the record to disk before the rename, so the renamed file
                     // already holds it in full.
                     stream.Flush(true);
@@ -715,7 +715,7 @@ public static class ArkTunRuntimeIO
         List<SafeFileHandle> parents = PinParents(root);
         try
         {
-            using (SafeFileHandle existing = CreateFile(destination, 0x00000080u, 7u,
+            using (SafeFileHandle existing = CreateFile(destination, FileReadAttributes, 7u,
                 IntPtr.Zero, OpenExisting,
                 FileFlagBackupSemantics | FileFlagOpenReparsePoint | FileAttributeNormal, IntPtr.Zero))
             {
