@@ -105,8 +105,7 @@ public static class ArkTunNativeEntryPoint {
       if (operation == "--host") {
         // Runs only as LocalSystem and reads no request.
         if (WindowsIdentity.GetCurrent().User.Value != "S-1-5-18") throw new IOException("TUN_HOST_REQUIRES_SYSTEM");
-        Action ensureFirewall = ArkTunFirewallImplementation.SystemStackFirewall.Ensure;
-        return ArkTunNativeHost.Run(ArkTunNativePaths.WorkDir, ArkTunNativePaths.CodeDir, 52, ensureFirewall);
+        return ArkTunNativeHost.Run(ArkTunNativePaths.WorkDir, ArkTunNativePaths.CodeDir, ArkTunNativePaths.Protocol, ArkTunFirewallImplementation.SystemStackFirewall.Ensure);
       }
       bool legacyVerification = operation == "--verify-legacy";
       bool readProtectedRequest = operation == "--verify" || legacyVerification || operation == "--install";
@@ -204,8 +203,8 @@ public static class ArkTunNativeEntryPoint {
         string codeDir = request.previousBrandedService ? ArkTunNativePaths.PreviousBrandedCodeDir : request.sharedSpeedService ? ArkTunNativePaths.LegacySharedCodeDir : request.flatService ? ArkTunNativePaths.FlatCodeDir : request.legacyService ? ArkTunNativePaths.LegacyCodeDir : ArkTunNativePaths.CodeDir;
         // Legacy verification never records or runs readiness. Both directories must resolve, and
         // with a selector, expected hashes must be empty.
-        if (legacyVerification && (workDir == null || codeDir == null || request.recordVerified || request.verificationMode == "readiness" || request.protocol != 52 || legacySelected && request.expected != null && request.expected.Count != 0)) throw new IOException("TUN_VERIFICATION_INPUT_INVALID");
-        if (request.recordVerified && (request.protocol != 52 || request.verificationMode == "readiness" && !request.autoFullVerification)) throw new IOException("TUN_VERIFICATION_INPUT_INVALID");
+        if (legacyVerification && (workDir == null || codeDir == null || request.recordVerified || request.verificationMode == "readiness" || request.protocol != ArkTunNativePaths.Protocol || legacySelected && request.expected != null && request.expected.Count != 0)) throw new IOException("TUN_VERIFICATION_INPUT_INVALID");
+        if (request.recordVerified && (request.protocol != ArkTunNativePaths.Protocol || request.verificationMode == "readiness" && !request.autoFullVerification)) throw new IOException("TUN_VERIFICATION_INPUT_INVALID");
         // Plain verification needs no elevation; only recording does.
         if (request.recordVerified) Administrator();
         string userSid = CallerSid(request);
@@ -269,7 +268,7 @@ public static class ArkTunNativeEntryPoint {
       case "--install":
         Administrator();
         // Thrown outside the try, so this failure carries no operation tag.
-        if (request.protocol != 52) throw new IOException("TUN_NATIVE_PROTOCOL_MISMATCH");
+        if (request.protocol != ArkTunNativePaths.Protocol) throw new IOException("TUN_NATIVE_PROTOCOL_MISMATCH");
         try {
         var verification = operation == "--prepare-install"
           ? ArkTunNativeDeployment.PrepareInstall(request.sourceDir, ArkTunNativePaths.WorkDir, ArkTunNativePaths.CodeDir, CallerSid(request), request.protocol, request.expected, request.retainLegacyForHealth, request.repairBaseline, request.allowCleanSystemScriptCheck ? (Func<bool>)delegate { return ArkCleanInstallGuard.Absent() && !ArkTunNativeAdapters.IsRunning(); } : null)
@@ -300,7 +299,7 @@ public static class ArkTunNativeEntryPoint {
         break;
       case "--verify-protected-repair-baseline":
         Administrator();
-        if (request.protocol != 52) throw new IOException("TUN_PROTECTED_REPAIR_INPUT_INVALID");
+        if (request.protocol != ArkTunNativePaths.Protocol) throw new IOException("TUN_PROTECTED_REPAIR_INPUT_INVALID");
         string protectedRepairBaseline = ArkTunNativeDeployment.VerifyProtectedRepairBaseline(
           CallerSid(request), request.protocol, request.expected, request.repairBaseline);
         // The returned baseline must be in the same accepted set as the input check.
@@ -310,7 +309,7 @@ public static class ArkTunNativeEntryPoint {
       case "--commit-protected-repair":
       case "--rollback-protected-repair":
         Administrator();
-        if (request.protocol != 52) throw new IOException("TUN_PROTECTED_REPAIR_INPUT_INVALID");
+        if (request.protocol != ArkTunNativePaths.Protocol) throw new IOException("TUN_PROTECTED_REPAIR_INPUT_INVALID");
         bool commit = operation == "--commit-protected-repair";
         if (!ArkTunNativeDeployment.CompleteProtectedRepair(
           CallerSid(request), request.protocol, request.expected, commit, request.repairBaseline))
