@@ -78,7 +78,7 @@ public sealed class SpeedTunService : ServiceBase
             try
             {
                 Process exited = null;
-                bool started = false;
+                bool relaunch = false;
                 lock (hostGate)
                 {
                     if (stopping) break;
@@ -88,10 +88,10 @@ public sealed class SpeedTunService : ServiceBase
                     {
                         exited = hostProc;
                         hostProc = null;
-                        started = true;
+                        relaunch = true;
                     }
                 }
-                if (started)
+                if (relaunch)
                 {
                     if (exited != null)
                     {
