@@ -32,7 +32,7 @@ public static partial class ArkTunNativeDeployment {
     var elevated = Path.Combine(Path.GetDirectoryName(code),
         "ElevatedWork");
     var cacheMigration = ArkTunNativePaths.LegacySharedMigrationEnabled;
-    var cleaned = false;
+    var found = false;
     if (cacheMigration) {
       var versions = Path.GetDirectoryName(oldElevated);
       // Roots are visited in this fixed order, so in Clean mode a later root is reached only after
@@ -55,15 +55,15 @@ public static partial class ArkTunNativeDeployment {
         } catch (Win32Exception) {
         }
         if (visit == SpeedVisit.Clean && !visited) break;
-        if (visit != SpeedVisit.Clean) cleaned |= visited;
+        if (visit != SpeedVisit.Clean) found |= visited;
       }
     }
     // 仅当旧公共路径上的存储完全空闲时才继续处理。
-    if (!SpeedStorageIdle(old, oldWork)) return cleaned;
+    if (!SpeedStorageIdle(old, oldWork)) return found;
     // The idle visit handles the cache itself only when the loop above did not run.
     return VisitIdleRetiredSpeed(code, old, work, oldWork, elevated,
         oldElevated, sid, visit, HistoricalSpeedOwner,
-        !cacheMigration) || cleaned;
+        !cacheMigration) || found;
   }
 
   /// <summary>
@@ -256,13 +256,13 @@ public static partial class ArkTunNativeDeployment {
     // The second pass confirms each identity after the whole list is read and swaps in the
     // post-confirmation diagnostic. The finally block disposes every observation, even after a
     // budget break or exception.
-    var cleanCheckRequests = true;
+    var cleanSafe = true;
     try {
       for (var index = 0; index < identities.Count; index++) {
         var observation = identities[index];
         if (observation == null) {
           legacySafe = false;
-          cleanCheckRequests = false;
+          cleanSafe = false;
           continue;
         }
         if (timer.ElapsedMilliseconds > 2500) {
@@ -279,7 +279,7 @@ public static partial class ArkTunNativeDeployment {
         if (!observation.Excluded
             && (!observation.AdmissibleForCleanInstall
                 || observation.ConfirmIdentity == null)) {
-          cleanCheckRequests = false;
+          cleanSafe = false;
         }
       }
     } catch (Exception) {
@@ -333,7 +333,7 @@ public static partial class ArkTunNativeDeployment {
       SafeWithLegacyFence = verdict != "blocked" && complete && observed
           && legacySafe && identities.Count == pids.Count,
       SafeWithCleanInstall = verdict == "unknown" && complete && observed
-          && cleanCheckRequests
+          && cleanSafe
           && identities.Count == pids.Count,
       Verdict = verdict, Reason = reason, Count = pids.Count,
       Report = report
@@ -441,7 +441,7 @@ public static partial class ArkTunNativeDeployment {
     uint needed;
     AuxiliaryCommandLine(process, 60, IntPtr.Zero, 0, out needed);
     // PEB 命令缓冲区之外的值只会让验证失败，不再继续读取。
-    if ((long)needed < Marshal.SizeOf(typeof(AuxiliaryUnicode))
+    if (needed < Marshal.SizeOf(typeof(AuxiliaryUnicode))
         || needed > 128 * 1024) {
       throw new IOException("TUN_AUXILIARY_COMMAND_UNAVAILABLE");
     }
@@ -553,19 +553,19 @@ public static partial class ArkTunNativeDeployment {
 
       diagnostic.Step("parentIdentity");
       using (var current = Process.GetCurrentProcess()) {
-        ControlledProcessBasic childBasic, parentBasic;
+        ControlledProcessBasic candidateBasic, currentBasic;
         uint returned;
         // The candidate must be a sibling: its parent PID equals this process's parent PID, and it
         // must not be zero.
-        if (NtQueryInformationProcess(handle, 0, out childBasic,
+        if (NtQueryInformationProcess(handle, 0, out candidateBasic,
             (uint)Marshal.SizeOf(typeof(ControlledProcessBasic)),
             out returned) != 0
-            || NtQueryInformationProcess(current.Handle, 0, out parentBasic,
+            || NtQueryInformationProcess(current.Handle, 0, out currentBasic,
                 (uint)Marshal.SizeOf(typeof(ControlledProcessBasic)),
                 out returned) != 0
-            || childBasic.ProcessId.ToInt64() != id
-            || childBasic.ParentId != parentBasic.ParentId
-            || childBasic.ParentId == IntPtr.Zero) {
+            || candidateBasic.ProcessId.ToInt64() != id
+            || candidateBasic.ParentId != currentBasic.ParentId
+            || candidateBasic.ParentId == IntPtr.Zero) {
           diagnostic.Reason = "parentMismatch"; return false;
         }
 
@@ -680,7 +680,7 @@ public static partial class ArkTunNativeDeployment {
       }
       // The LocalSystem owner is labelled first, ahead of any elevation test. The fingerprint
       // includes TokenId and ModifiedId, so a changed or modified token yields a different value.
-      var result = new ShellPrimaryToken {
+      return new ShellPrimaryToken {
         Identity = owner == "S-1-5-18" ? "system"
             : elevated != 0 || integrity > 0x2000 || administrator
                 ? "elevated" : "standard",
@@ -690,7 +690,6 @@ public static partial class ArkTunNativeDeployment {
             + owner + ":" + elevated + ":" + level + ":"
             + administrator
       };
-      return result;
     } finally {
       CloseHandle(token);
     }

@@ -150,7 +150,7 @@ public static partial class ArkTunNativeDeployment
     /// non-zero byte length. The argv count must be between 1 and 4096. The argv array is freed
     /// with LocalFree.
     /// </summary>
-    private static string[] ShellArguments(IntPtr process){uint required;AuxiliaryCommandLine(process,60,IntPtr.Zero,0,out required);if(required<(uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(AuxiliaryUnicode))||required>131072)throw new IOException("TUN_SHELL_COMMAND_UNAVAILABLE");IntPtr raw=System.Runtime.InteropServices.Marshal.AllocHGlobal((int)required);try{uint returned;if(AuxiliaryCommandLine(process,60,raw,required,out returned)!=0||returned>required)throw new IOException("TUN_SHELL_COMMAND_UNAVAILABLE");AuxiliaryUnicode text=(AuxiliaryUnicode)System.Runtime.InteropServices.Marshal.PtrToStructure(raw,typeof(AuxiliaryUnicode));long offset=text.Buffer.ToInt64()-raw.ToInt64();if((text.Length&1)!=0||text.Length==0||offset<0||offset+text.Length>required)throw new IOException("TUN_SHELL_COMMAND_UNAVAILABLE");int count;IntPtr args=CommandLineToArgvW(System.Runtime.InteropServices.Marshal.PtrToStringUni(text.Buffer,text.Length/2),out count);if(args==IntPtr.Zero||count<1||count>4096)throw new IOException("TUN_SHELL_COMMAND_UNAVAILABLE");try{string[] result=new string[count];for(int i=0;i<count;i++)result[i]=System.Runtime.InteropServices.Marshal.PtrToStringUni(System.Runtime.InteropServices.Marshal.ReadIntPtr(args,i*IntPtr.Size));return result;}finally{LocalFree(args);}}finally{System.Runtime.InteropServices.Marshal.FreeHGlobal(raw);}}
+    private static string[] ShellArguments(IntPtr process){uint required;AuxiliaryCommandLine(process,60,IntPtr.Zero,0,out required);if(required<System.Runtime.InteropServices.Marshal.SizeOf(typeof(AuxiliaryUnicode))||required>131072)throw new IOException("TUN_SHELL_COMMAND_UNAVAILABLE");IntPtr raw=System.Runtime.InteropServices.Marshal.AllocHGlobal((int)required);try{uint returned;if(AuxiliaryCommandLine(process,60,raw,required,out returned)!=0||returned>required)throw new IOException("TUN_SHELL_COMMAND_UNAVAILABLE");AuxiliaryUnicode text=(AuxiliaryUnicode)System.Runtime.InteropServices.Marshal.PtrToStructure(raw,typeof(AuxiliaryUnicode));long offset=text.Buffer.ToInt64()-raw.ToInt64();if((text.Length&1)!=0||text.Length==0||offset<0||offset+text.Length>required)throw new IOException("TUN_SHELL_COMMAND_UNAVAILABLE");int count;IntPtr args=CommandLineToArgvW(System.Runtime.InteropServices.Marshal.PtrToStringUni(text.Buffer,text.Length/2),out count);if(args==IntPtr.Zero||count<1||count>4096)throw new IOException("TUN_SHELL_COMMAND_UNAVAILABLE");try{string[] result=new string[count];for(int i=0;i<count;i++)result[i]=System.Runtime.InteropServices.Marshal.PtrToStringUni(System.Runtime.InteropServices.Marshal.ReadIntPtr(args,i*IntPtr.Size));return result;}finally{LocalFree(args);}}finally{System.Runtime.InteropServices.Marshal.FreeHGlobal(raw);}}
     /// <summary>
     /// A start time that differs from creation means the process id now belongs to another process.
     /// Any loaded module named like either core library gives "loaded".
@@ -188,33 +188,33 @@ public static partial class ArkTunNativeDeployment
     /// An absolute script on a drive whose type is 3 is pinned and returned. Otherwise the origin
     /// must be the parent process: a running cmd.exe under the system token that was created before
     /// the child. On success the parent handle passes to retainedParent, which the caller must
-    /// close. token is zeroed so the finally block leaves it open. Any failure returns null.
+    /// close. parentProcess is zeroed so the finally block leaves it open. Any failure returns null.
     /// </summary>
     private static string CleanShellOrigin(IntPtr child,long created,ShellIdentityDiagnostic d,System.Collections.Generic.List<Microsoft.Win32.SafeHandles.SafeFileHandle> pins,out IntPtr retainedParent,out string parentToken) {
         retainedParent=IntPtr.Zero;parentToken=null;
         if(!CleanFileInvocation(d))return null;
         if(HasDriveAbsoluteShellPath(d.ScriptPath)){
-            string actualRoot=Path.GetPathRoot(d.ScriptPath);uint roleType=ShellDriveType(actualRoot);if(roleType!=3)return null;
+            if(ShellDriveType(Path.GetPathRoot(d.ScriptPath))!=DriveFixed)return null;
             try{string fileScript=Full(d.ScriptPath);PinShellImage(fileScript,pins);return fileScript;}catch(Exception){return null;}
         }
         try {
-            ControlledProcessBasic basic;uint retained;
+            ControlledProcessBasic basic;uint returned;
             uint basicSize=(uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(ControlledProcessBasic));
             // The parent id must fit an int and differ from the process's own id.
-            if (NtQueryInformationProcess(child,0,out basic,basicSize,out retained)!=0||retained!=basicSize||basic.ParentId.ToInt64()<=0||basic.ParentId.ToInt64()>int.MaxValue||basic.ParentId==basic.ProcessId)return null;
-            IntPtr token=OpenProcess(0x101000u,false,basic.ParentId.ToInt32());if(token==IntPtr.Zero)return null;
+            if (NtQueryInformationProcess(child,0,out basic,basicSize,out returned)!=0||returned!=basicSize||basic.ParentId.ToInt64()<=0||basic.ParentId.ToInt64()>int.MaxValue||basic.ParentId==basic.ProcessId)return null;
+            IntPtr parentProcess=OpenProcess(0x101000u,false,basic.ParentId.ToInt32());if(parentProcess==IntPtr.Zero)return null;
             try {
                 long pc,pe,pk,pu;
                 // A parent created after the child cannot be the real parent, because its id was
                 // reused. 258 from WaitForSingleObject means the parent has not exited.
-                if (!GetProcessTimes(token,out pc,out pe,out pk,out pu)||pc<=0||pc>=created||WaitForSingleObject(token,0)!=258u)return null;
-                ShellPrimaryToken parentPrimary=ReadShellPrimaryToken(token);if(parentPrimary.Identity!="system")return null;
-                string parent=ShellImagePath(token);
+                if (!GetProcessTimes(parentProcess,out pc,out pe,out pk,out pu)||pc<=0||pc>=created||WaitForSingleObject(parentProcess,0)!=258u)return null;
+                ShellPrimaryToken parentPrimary=ReadShellPrimaryToken(parentProcess);if(parentPrimary.Identity!="system")return null;
+                string parent=ShellImagePath(parentProcess);
                 string windows=Environment.GetFolderPath(Environment.SpecialFolder.Windows);
                 bool nativeCmd=SameMigrationPath(parent,Path.Combine(windows,"System32","cmd.exe"))||SameMigrationPath(parent,Path.Combine(windows,"SysWOW64","cmd.exe"));
                 if(!nativeCmd)return null;
-                PinShellImage(parent,pins);retainedParent=token;token=IntPtr.Zero;parentToken=parentPrimary.Fingerprint;return parent;
-            } finally { if(token!=IntPtr.Zero)CloseHandle(token); }
+                PinShellImage(parent,pins);retainedParent=parentProcess;parentProcess=IntPtr.Zero;parentToken=parentPrimary.Fingerprint;return parent;
+            } finally { if(parentProcess!=IntPtr.Zero)CloseHandle(parentProcess); }
         } catch(Exception){return null;}
     }
     /// <summary>
