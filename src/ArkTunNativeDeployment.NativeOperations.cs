@@ -378,9 +378,9 @@ public static partial class ArkTunNativeDeployment {
         CreationTicks = DateTime.FromFileTimeUtc(created).Ticks;
         // Information class 0 returns the basic record, and the process id it reports must match
         // the one requested.
-        ControlledProcessBasic basic; uint ignored; if (NtQueryInformationProcess(handle, 0, out basic, (uint)Marshal.SizeOf(typeof(ControlledProcessBasic)), out ignored) != 0 || ((IntPtr)basic.ProcessId).ToInt64() != id) throw new ControlledUpgradeDeferredException("identityMismatch");
+        ControlledProcessBasic basic; uint ignored; if (NtQueryInformationProcess(handle, 0, out basic, (uint)Marshal.SizeOf(typeof(ControlledProcessBasic)), out ignored) != 0 || basic.ProcessId.ToInt64() != id) throw new ControlledUpgradeDeferredException("identityMismatch");
         // checked makes a parent id outside the int range throw instead of wrapping.
-        ParentId = checked((int)((IntPtr)basic.ParentId).ToInt64());
+        ParentId = checked((int)basic.ParentId.ToInt64());
         AssertSystemToken(handle);
         AssertAlive();
       } catch { CloseHandle(handle); throw; }
