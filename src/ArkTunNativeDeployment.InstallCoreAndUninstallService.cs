@@ -141,7 +141,7 @@ public static partial class ArkTunNativeDeployment {
   static Dictionary<string,object> InstallPreparedSnapshot(string snapshot,string workDir,string codeDir,string userSid,int protocol,Dictionary<string,string> expected,bool idleOnly,DeploymentTimings timings,InstallationIdleDiagnostic idleDiagnostic,NativeFlatServiceRelocation flat,LegacySpeedShellFence shellFence=null,CleanInstallShellScope clean=null) {
     // A "serviceNotStopped" deferral outside a clean scope is absorbed, leaving idle false so the
     // controlled upgrade is tried.
-    var installation=new bh{timings=timings,workDir=workDir,codeDir=codeDir,userSid=userSid,protocol=protocol,expected=expected,idleDiagnostic=idleDiagnostic,clean=clean,shellFence=shellFence};if(idleOnly){bool idle=false;try{timings.Run("installationIdleCheck",()=>{idle=ArkTunNativeSecurity.IsInstallationIdle(installation);});}
+    var installation=new PreparedInstallation{timings=timings,workDir=workDir,codeDir=codeDir,userSid=userSid,protocol=protocol,expected=expected,idleDiagnostic=idleDiagnostic,clean=clean,shellFence=shellFence};if(idleOnly){bool idle=false;try{timings.Run("installationIdleCheck",()=>{idle=ArkTunNativeSecurity.IsInstallationIdle(installation);});}
       catch(InstallPreparationDeferredException) when(clean==null&&Equals(idleDiagnostic.Details()["idleReason"],"serviceNotStopped")){}
       if(!idle){idleDiagnostic.ControlledUpgrade=new ControlledInstallUpgradeDiagnostic();
         try{Dictionary<string,object> reusable=null;using(var operations=new NativeControlledInstallUpgradeOperations(workDir,codeDir,userSid,protocol,expected,null,null,null,false,false,null)){reusable=timings.Run("installationControlledUpgrade",()=>ArkTunNativeSecurity.UpgradeForInstall(installation,operations));}

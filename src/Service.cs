@@ -53,7 +53,7 @@ public static partial class ArkTunNativeDeployment {
     public IntPtr Priority; public IntPtr ProcessId; public IntPtr ParentId;
   }
 
-  private sealed partial class bh {
+  private sealed partial class PreparedInstallation {
     internal void UpgradeForRuntimeMigration(Dictionary<string, object> verification) {
       // Only installations that need runtime migration go through the controlled upgrade.
       if (!ArkTunNativeDeployment.NeedsRuntimeMigration(verification)) return;
@@ -92,7 +92,7 @@ public static partial class ArkTunNativeDeployment {
 
   private sealed class IdleCheckStep {
     public bool idle;
-    public ArkTunNativeDeployment.bh installation;
+    public ArkTunNativeDeployment.PreparedInstallation installation;
     internal void CheckIdle() {
       // A clean-state recheck takes priority over the shell fence. With neither, no recheck
       // function is passed.
@@ -145,7 +145,7 @@ public static partial class ArkTunNativeDeployment {
     bool Idle(); Dictionary<string, object> Upgrade(IControlledInstallUpgradeOperations operations);
     void Record(Dictionary<string, object> reusable); void MigrateRuntime(Dictionary<string, object> verification);
   }
-  private sealed partial class bh : IPreparedInstallation {
+  private sealed partial class PreparedInstallation : IPreparedInstallation {
     public DeploymentTimings timings; public string workDir, codeDir, userSid; public int protocol; public Dictionary<string, string> expected;
     public InstallationIdleDiagnostic idleDiagnostic; public CleanInstallShellScope clean; public LegacySpeedShellFence shellFence;
     public bool Idle() { var check = new IdleCheckStep { installation = this }; check.CheckIdle(); return check.idle; }
