@@ -19,7 +19,6 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
-using ServiceProcess = System.ServiceProcess;
 
 public static class ArkUninstallCleanup {
     public static int Run() {
