@@ -294,8 +294,8 @@ public static partial class ArkTunNativeDeployment {
     private readonly Dictionary<string, string> expected;
     private ControlledProcess serviceProcess, hostProcess;
     private LegacySpeedShellFence legacyShellFence;
-    internal NativeControlledInstallUpgradeOperations(string work, string code, string sid, int version, Dictionary<string, string> hashes, string targetService = null, string targetExe = null, Action beforeStop = null, bool stopVerifiedReuse = false, bool allowCurrentRunning = false, Func<int, string, LegacySpeedShellFence> openLegacyShellFence = null) {
-      this.workDir = work; this.codeDir = code; this.userSid = sid; this.protocol = version; this.expected = hashes; this.serviceName = targetService ?? ServiceName; this.serviceExe = targetExe ?? ServiceExe; this.beforeStop = beforeStop; this.stopVerifiedReuse = stopVerifiedReuse; this.allowCurrentRunning = allowCurrentRunning; this.openLegacyShellFence = openLegacyShellFence;
+    internal NativeControlledInstallUpgradeOperations(string work, string code, string sid, int protocol, Dictionary<string, string> hashes, string targetService = null, string targetExe = null, Action beforeStop = null, bool stopVerifiedReuse = false, bool allowCurrentRunning = false, Func<int, string, LegacySpeedShellFence> openLegacyShellFence = null) {
+      this.workDir = work; this.codeDir = code; this.userSid = sid; this.protocol = protocol; this.expected = hashes; this.serviceName = targetService ?? ServiceName; this.serviceExe = targetExe ?? ServiceExe; this.beforeStop = beforeStop; this.stopVerifiedReuse = stopVerifiedReuse; this.allowCurrentRunning = allowCurrentRunning; this.openLegacyShellFence = openLegacyShellFence;
     }
     public Dictionary<string, object> VerifyDeployment() {
       // Once a workspace has been chosen, later calls verify against that workspace alone.

@@ -28,7 +28,7 @@ public static partial class ArkTunNativeDeployment {
       try{pipe.Connect(1500);}catch(TimeoutException){throw new ControlledUpgradeDeferredException("proofUnavailable");}uint reportedId;if(!GetNamedPipeServerProcessId(pipe.SafePipeHandle,out reportedId)||reportedId!=processId)throw new ControlledUpgradeDeferredException("identityMismatch");
       // The stopwatch starts before the write, so write time also counts against the single 1500
       // ms budget shared by all reads.
-      var timeout=Stopwatch.StartNew();var request=Encoding.ASCII.GetBytes(nonce+"\n");var write=pipe.BeginWrite(request,0,request.Length,null,null);
+      var watch=Stopwatch.StartNew();var request=Encoding.ASCII.GetBytes(nonce+"\n");var write=pipe.BeginWrite(request,0,request.Length,null,null);
       // On timeout the pipe is disposed first so the pending write is abandoned. EndWrite then
       // only completes the async operation, and its exception is ignored. The wait handle is
       // always closed.
@@ -36,7 +36,7 @@ public static partial class ArkTunNativeDeployment {
       var line=new System.Collections.Generic.List<byte>();var buffer=new byte[1024];bool newline=false;while(!newline){
         // The wait shrinks as time passes. For example, after 1200 ms only 300 ms remain; at 1500
         // ms or more the proof is unavailable.
-        var remaining=1500-(int)timeout.ElapsedMilliseconds;if(remaining<=0)throw new ControlledUpgradeDeferredException("proofUnavailable");
+        var remaining=1500-(int)watch.ElapsedMilliseconds;if(remaining<=0)throw new ControlledUpgradeDeferredException("proofUnavailable");
         // Same dispose-then-end pattern as the write, so a reply that never arrives cannot hold
         // the pipe open.
         var read=pipe.BeginRead(buffer,0,buffer.Length,null,null);int count;try{if(!read.AsyncWaitHandle.WaitOne(remaining)){pipe.Dispose();try{pipe.EndRead(read);}catch{}throw new ControlledUpgradeDeferredException("proofUnavailable");}count=pipe.EndRead(read);}finally{read.AsyncWaitHandle.Close();}

@@ -131,10 +131,10 @@ public static partial class ArkTunNativeDeployment {
                 && ArkTunNativeSecurity.Hash(source) == ArkTunNativeSecurity.Hash(target);
         }
         private void CacheFiles() {
-            string user = "update-cache-" + sid;
+            string userCache = "update-cache-" + sid;
             string scope = SpeedCacheScope();
             DirectoryGroup(oldElevated, "elevated", delegate() {
-            string cache = Path.Combine(oldElevated, user);
+            string cache = Path.Combine(oldElevated, userCache);
             DirectoryGroup(cache, "userCache", delegate() {
             foreach (string layout in SpeedCacheLayouts()) {
                 string layoutRoot = Path.Combine(cache, layout);
@@ -145,7 +145,7 @@ public static partial class ArkTunNativeDeployment {
                     && !receipt.Directories.ContainsKey("scope/" + layout)) continue;
                 DirectoryGroup(layoutRoot, "layout/" + layout, delegate() {
                 DirectoryGroup(from, "scope/" + layout, delegate() {
-                string broker = Path.Combine(elevated, user);
+                string broker = Path.Combine(elevated, userCache);
                 using (ArkTunNativeSecurity.PinSpeedDirectory(broker, out _)) {
                 // The broker ACL is asserted while the directory is pinned, before anything is
                 // created under it. Each level is pinned before its child is created.
